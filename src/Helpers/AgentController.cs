@@ -26,7 +26,7 @@ namespace SelfService.Helpers
                     }
                     else
                     {
-                        return RedirectToAction("AddUser", "User", new { NotLicensed = myUser });
+                        return RedirectToAction("AddUser", "User", new { UsertoAdd = myUser });
                     }
                 }
                 else if (Quarovel.CheckLicense().LicenseType == "Trial")
@@ -119,7 +119,7 @@ namespace SelfService.Helpers
                     }
                     else
                     {
-                        return RedirectToAction("AddUser", "User", new { NotLicensed = myUser });
+                        return RedirectToAction("AddUser", "User", new { UsertoAdd = myUser });
                     }
                 }
                 else if (Quarovel.CheckLicense().LicenseType == "Trial")
@@ -179,7 +179,7 @@ namespace SelfService.Helpers
                     }
                     else
                     {
-                        return RedirectToAction("AddUser", "User", new { NotLicensed = myUser });
+                        return RedirectToAction("AddUser", "User", new { UsertoAdd = myUser });
                     }
                 }
                 else if (Quarovel.CheckLicense().LicenseType == "Trial")
@@ -242,7 +242,7 @@ namespace SelfService.Helpers
                     }
                     else
                     {
-                        return RedirectToAction("AddUser", "User", new { NotLicensed = myUser });
+                        return RedirectToAction("AddUser", "User", new { UsertoAdd = myUser });
                     }
                 }
                 else if (Quarovel.CheckLicense().LicenseType == "Trial")

@@ -17,7 +17,6 @@ using System.Xml.Serialization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using Microsoft.EnterpriseManagement.Subscriptions;
 using System.Net.Mail;
 using System.Xml.XPath;
 

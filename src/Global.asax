@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="SelfService.MvcApplication" Language="C#" %>

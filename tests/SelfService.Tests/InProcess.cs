@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using System.Security.Principal;
+using System.Web;
+
+namespace SelfService.Tests
+{
+    /// <summary>
+    /// Readies this process as run.sh readies the site: the SDK stand-in's data file, the Windows
+    /// program folder, and a request by a signed-in user. Its settings are App.config's.
+    /// </summary>
+    public static class InProcess
+    {
+        public static void Start()
+        {
+            string repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "SelfService.sln")))
+            {
+                repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+            }
+            Environment.SetEnvironmentVariable("MANAGEMENT_GROUP_DATA", Path.Combine(repo, "stubs", "ManagementGroup.xml"));
+            Environment.SetEnvironmentVariable("programfiles", @"C:\Program Files");
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
+            HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("ann"), new string[0]);
+        }
+    }
+}
