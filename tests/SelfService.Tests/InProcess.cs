@@ -11,14 +11,20 @@ namespace SelfService.Tests
     /// </summary>
     public static class InProcess
     {
-        public static void Start()
+        /// <summary>The checkout's root folder, which holds SelfService.sln.</summary>
+        public static string Repo()
         {
             string repo = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(repo, "SelfService.sln")))
             {
                 repo = Path.GetDirectoryName(repo.TrimEnd('/'));
             }
-            Environment.SetEnvironmentVariable("MANAGEMENT_GROUP_DATA", Path.Combine(repo, "stubs", "ManagementGroup.xml"));
+            return repo;
+        }
+
+        public static void Start()
+        {
+            Environment.SetEnvironmentVariable("MANAGEMENT_GROUP_DATA", Path.Combine(Repo(), "stubs", "ManagementGroup.xml"));
             Environment.SetEnvironmentVariable("programfiles", @"C:\Program Files");
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(TextWriter.Null));
             HttpContext.Current.User = new GenericPrincipal(new GenericIdentity("ann"), new string[0]);

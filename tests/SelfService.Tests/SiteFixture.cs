@@ -25,11 +25,7 @@ namespace SelfService.Tests
 
         public SiteFixture()
         {
-            string repo = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(repo, "SelfService.sln")))
-            {
-                repo = Path.GetDirectoryName(repo.TrimEnd('/'));
-            }
+            string repo = InProcess.Repo();
             root = Path.Combine(Path.GetTempPath(), "selfservice-tests-" + Guid.NewGuid().ToString("N"));
             AppDir = Path.Combine(root, "app");
             RunDir = Path.Combine(root, "run");
