@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.ComponentModel;
 using System.Web.Mvc;
 using Microsoft.EnterpriseManagement;
 using Microsoft.EnterpriseManagement.Administration;
@@ -14,7 +13,6 @@ namespace SelfService.Models
     /// </summary>
     public class Agent
     {
-        [DisplayName("Server Name")]
         public string ServerName { get; set; }
         public string Action { get; set; }
         public SelectList Values { get; set; }
@@ -36,14 +34,10 @@ namespace SelfService.Models
                 mg.Administration.RepairAgents(FindAgent(mg, agent));
                 done = "repaired on";
             }
-            else if (agent.Action == "Uninstall")
+            else
             {
                 mg.Administration.UninstallAgents(FindAgent(mg, agent));
                 done = "uninstalled from";
-            }
-            else
-            {
-                throw new Exception("  Unknown agent action " + agent.Action);
             }
             return Done("Agent " + done, agent.ServerName);
         }

@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Security;
 using System.Web;
@@ -10,21 +9,16 @@ namespace SelfService.Models
 {
     public class EventRule
     {
-        [DisplayName("Event Source")]
         [Required(ErrorMessage = "Event Source is required")]
         public string ApplicationName { get; set; }
 
-        [DisplayName("Event Log")]
         public string LogName { get; set; }
 
-        [DisplayName("Event ID")]
         [Required(ErrorMessage = "Event ID is required")]
         public string EventId { get; set; }
 
-        [DisplayName("Target Class")]
         public string Class { get; set; }
 
-        [DisplayName("Group")]
         [Required(ErrorMessage = "Group is required")]
         public string MpName { get; set; }
 

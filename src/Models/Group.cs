@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.Mvc;
@@ -17,15 +16,12 @@ namespace SelfService.Models
     /// </summary>
     public class Group
     {
-        [DisplayName("Group Name")]
         public string GroupName { get; set; }
 
-        [DisplayName("Computers")]
         public string[] ComputersForGroup { get; set; }
         public ManagementPack ManagementPack { get; set; }
         public string MpIdName { get; set; }
 
-        [DisplayName("Group")]
         public string MpName { get; set; }
 
         /// <summary>

@@ -17,6 +17,7 @@ using System.Xml.Serialization;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
+using Microsoft.EnterpriseManagement.Subscriptions;
 using System.Net.Mail;
 using System.Xml.XPath;
 

@@ -9,6 +9,7 @@ using Microsoft.EnterpriseManagement.Configuration;
 using Microsoft.EnterpriseManagement.Monitoring;
 using System.ComponentModel.DataAnnotations;
 using System.Configuration;
+using Microsoft.EnterpriseManagement.Subscriptions;
 using Microsoft.EnterpriseManagement.Configuration.IO;
 using System.ComponentModel;
 

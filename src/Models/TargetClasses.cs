@@ -55,7 +55,7 @@ namespace SelfService.Models
                     break;
                 ++sel;
             }
-            SelectList list = new SelectList(classList, "Name", "DisplayName", sel < classList.Count ? classList[sel].Name : null);
+            SelectList list = new SelectList(classList, "Name", "DisplayName", sel < classList.Count ? classList[sel] : null);
             return list;
 
         }

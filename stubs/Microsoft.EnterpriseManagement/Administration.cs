@@ -12,29 +12,25 @@ namespace Microsoft.EnterpriseManagement.Administration
 {
     public class AgentManagedComputer : EnterpriseManagementObject
     {
-        internal AgentManagedComputer(Guid id, string principalName, HealthState healthState)
+        internal AgentManagedComputer(Guid id, string principalName)
         {
             Id = id;
             Name = principalName;
             DisplayName = principalName;
             PrincipalName = principalName;
-            HealthState = healthState;
         }
 
         public string PrincipalName { get; private set; }
-        public HealthState HealthState { get; internal set; }
     }
 
     public class AgentPendingAction
     {
-        internal AgentPendingAction(string agentName, string pendingActionType)
+        internal AgentPendingAction(string agentName)
         {
             AgentName = agentName;
-            PendingActionType = pendingActionType;
         }
 
         public string AgentName { get; private set; }
-        public string PendingActionType { get; private set; }
     }
 
     public class AgentAdministration
@@ -59,10 +55,7 @@ namespace Microsoft.EnterpriseManagement.Administration
         {
             lock (Store.Sync)
             {
-                foreach (AgentPendingAction action in actions)
-                {
-                    Store.PendingActions.RemoveAll(a => Store.SameName(a.AgentName, action.AgentName) && a.PendingActionType == action.PendingActionType);
-                }
+                Store.PendingActions.RemoveAll(actions.Contains);
             }
         }
 
@@ -93,19 +86,19 @@ namespace Microsoft.EnterpriseManagement.Administration
                         computer = new MonitoringObject { Id = Guid.NewGuid(), Class = windowsComputer, Name = name, DisplayName = name, PrincipalName = name };
                         Store.Objects.Add(computer);
                     }
-                    Store.Agents.Add(new AgentManagedComputer(computer.Id, name, HealthState.Uninitialized));
+                    Store.Agents.Add(new AgentManagedComputer(computer.Id, name));
                 }
             }
         }
 
         public void RepairAgents(IList<AgentManagedComputer> agents)
         {
-            Work(agents, a => a.HealthState = HealthState.Uninitialized);
+            Work(agents, a => { });
         }
 
         public void ResetAgents(IList<AgentManagedComputer> agents)
         {
-            Work(agents, a => a.HealthState = HealthState.Uninitialized);
+            Work(agents, a => { });
         }
 
         public void UninstallAgents(IList<AgentManagedComputer> agents)

@@ -7,10 +7,10 @@ using System.Linq;
 
 namespace Microsoft.EnterpriseManagement.Common
 {
-    public enum ObjectPropertyRetrievalBehavior { All, None }
-    public enum SortingOrder { Ascending, Descending }
-    public enum EnterpriseManagementObjectGenericPropertyName { Id, Name, DisplayName, Path }
-    public enum TraversalDepth { OneLevel, Recursive }
+    public enum ObjectPropertyRetrievalBehavior { All }
+    public enum SortingOrder { Ascending }
+    public enum EnterpriseManagementObjectGenericPropertyName { DisplayName }
+    public enum TraversalDepth { OneLevel }
 
     public class EnterpriseManagementObject
     {
@@ -27,12 +27,8 @@ namespace Microsoft.EnterpriseManagement.Common
             {
                 case "Id":
                     return Id.ToString();
-                case "Name":
-                    return Name;
                 case "DisplayName":
                     return DisplayName;
-                case "Path":
-                    return Path;
                 default:
                     throw new ArgumentException("Unknown object property '" + name + "'");
             }
@@ -75,7 +71,7 @@ namespace Microsoft.EnterpriseManagement.Common
 
     public class ObjectQueryOptions
     {
-        private readonly List<KeyValuePair<string, SortingOrder>> sorts = new List<KeyValuePair<string, SortingOrder>>();
+        private string sortProperty;
 
         public ObjectQueryOptions(ObjectPropertyRetrievalBehavior behavior) { }
 
@@ -87,28 +83,13 @@ namespace Microsoft.EnterpriseManagement.Common
             {
                 throw new ArgumentNullException("property");
             }
-            sorts.Add(new KeyValuePair<string, SortingOrder>(property.PropertyName.ToString(), order));
+            sortProperty = property.PropertyName.ToString();
         }
 
-        // Orders the objects by the sort properties in the order they were added; none keeps them as given.
+        // Orders the objects, ascending, by the sort property; with none they stay as given.
         internal IEnumerable<T> Apply<T>(IEnumerable<T> items) where T : EnterpriseManagementObject
         {
-            IOrderedEnumerable<T> sorted = null;
-            foreach (KeyValuePair<string, SortingOrder> sort in sorts)
-            {
-                string property = sort.Key;
-                Func<T, string> key = o => o.GetProperty(property);
-                bool ascending = sort.Value == SortingOrder.Ascending;
-                if (sorted == null)
-                {
-                    sorted = ascending ? items.OrderBy(key, StringComparer.OrdinalIgnoreCase) : items.OrderByDescending(key, StringComparer.OrdinalIgnoreCase);
-                }
-                else
-                {
-                    sorted = ascending ? sorted.ThenBy(key, StringComparer.OrdinalIgnoreCase) : sorted.ThenByDescending(key, StringComparer.OrdinalIgnoreCase);
-                }
-            }
-            return sorted ?? items;
+            return sortProperty == null ? items : items.OrderBy(o => o.GetProperty(sortProperty), StringComparer.OrdinalIgnoreCase);
         }
     }
 }

@@ -15,13 +15,22 @@ namespace Microsoft.EnterpriseManagement.Configuration.IO
     }
 }
 
+// Named by the portal's using directives; nothing in it is called. A namespace needs a type
+// to exist in the compiled assembly.
+namespace Microsoft.EnterpriseManagement.Subscriptions
+{
+    internal static class NamespaceMarker
+    {
+    }
+}
+
 namespace Microsoft.EnterpriseManagement.Configuration
 {
-    public enum ManagementPackAccessibility { Public, Internal }
-    public enum HealthState { Uninitialized, Success, Warning, Error }
-    public enum ManagementPackWorkflowPriority { Low, Normal, High }
-    public enum ManagementPackAlertSeverity { Information, Warning, Error, MatchMonitorHealth }
-    public enum ManagementPackCategoryType { Custom, Discovery, Alert, EventCollection, PerformanceCollection, StateCollection, Operations, Maintenance }
+    public enum ManagementPackAccessibility { Public }
+    public enum HealthState { Success, Error }
+    public enum ManagementPackWorkflowPriority { Normal }
+    public enum ManagementPackAlertSeverity { Error }
+    public enum ManagementPackCategoryType { Discovery, Alert, PerformanceCollection }
     public enum SystemMonitoringClass { WindowsComputer, UnixComputer }
     public enum SystemClass { Group }
 
@@ -34,7 +43,7 @@ namespace Microsoft.EnterpriseManagement.Configuration
     {
         public ManagementPackCriteria(string criteria)
         {
-            Expression = new Criteria(criteria, "Name", "FriendlyName", "DisplayName");
+            Expression = new Criteria(criteria, "Name", "FriendlyName");
         }
 
         internal Criteria Expression { get; private set; }
@@ -79,11 +88,9 @@ namespace Microsoft.EnterpriseManagement.Configuration
                 throw new ArgumentNullException("pack");
             }
             Name = pack.Name;
-            Version = pack.Version;
         }
 
         public string Name { get; private set; }
-        public Version Version { get; private set; }
     }
 
     public class ManagementPack
@@ -103,14 +110,12 @@ namespace Microsoft.EnterpriseManagement.Configuration
             Name = name;
             FriendlyName = friendlyName;
             DisplayName = friendlyName;
-            Version = version;
             References = new Dictionary<string, ManagementPackReference>();
         }
 
         public string Name { get; private set; }
         public string FriendlyName { get; private set; }
         public string DisplayName { get; set; }
-        public Version Version { get; private set; }
         public IDictionary<string, ManagementPackReference> References { get; private set; }
         internal bool Imported { get; set; }
         internal bool Sealed { get; set; }
@@ -119,17 +124,12 @@ namespace Microsoft.EnterpriseManagement.Configuration
 
         public ManagementPackDiscovery GetDiscovery(string name)
         {
-            ManagementPackDiscovery found = GetDiscoveries().FirstOrDefault(d => Store.SameName(d.Name, name));
+            ManagementPackDiscovery found = elements.OfType<ManagementPackDiscovery>().FirstOrDefault(d => Store.SameName(d.Name, name));
             if (found == null)
             {
                 throw new ManagementPackException("Management pack '" + Name + "' has no discovery named '" + name + "'");
             }
             return found;
-        }
-
-        public IList<ManagementPackDiscovery> GetDiscoveries()
-        {
-            return elements.OfType<ManagementPackDiscovery>().ToList();
         }
 
         public void Verify()
@@ -291,9 +291,10 @@ namespace Microsoft.EnterpriseManagement.Configuration
             return pack;
         }
 
-        internal string GetProperty(string name)
+        // As in the SDK, an element shows as its Name.
+        public override string ToString()
         {
-            return name == "Name" ? Name : name == "DisplayName" ? DisplayName : Id.ToString();
+            return Name;
         }
 
         internal virtual void Verify(ManagementPack mp) { }

@@ -34,16 +34,12 @@ namespace Microsoft.EnterpriseManagement.Monitoring.MaintenanceSchedule
 
     public abstract class Recurrence
     {
-        protected readonly int SubdayType;
-        protected readonly int SubdayInterval;
         protected readonly int RelativeInterval;
 
         protected Recurrence(int freqType, int freqInterval, int subdayType, int subdayInterval, int relativeInterval, int recurrenceFactor)
         {
             FreqType = freqType;
             FreqInterval = freqInterval;
-            SubdayType = subdayType;
-            SubdayInterval = subdayInterval;
             RelativeInterval = relativeInterval;
             FreqRecurrenceFactor = recurrenceFactor;
         }

@@ -103,7 +103,7 @@ namespace Microsoft.EnterpriseManagement
         {
             lock (Store.Sync)
             {
-                return Store.Elements<ManagementPackClass>().Where(c => criteria.Expression.Matches(c.GetProperty)).ToList();
+                return Store.Elements<ManagementPackClass>().Where(c => criteria.Expression.Matches(_ => c.Name)).ToList();
             }
         }
     }
@@ -137,7 +137,7 @@ namespace Microsoft.EnterpriseManagement
         {
             lock (Store.Sync)
             {
-                List<ManagementPack> found = Store.Packs.Where(p => criteria.Expression.Matches(name => name == "Name" ? p.Name : name == "FriendlyName" ? p.FriendlyName : p.DisplayName)).ToList();
+                List<ManagementPack> found = Store.Packs.Where(p => criteria.Expression.Matches(name => name == "Name" ? p.Name : p.FriendlyName)).ToList();
                 found.ForEach(p => p.Revert());
                 return found;
             }
@@ -165,7 +165,7 @@ namespace Microsoft.EnterpriseManagement
         {
             lock (Store.Sync)
             {
-                return Store.Elements<ManagementPackUnitMonitorType>().Where(t => criteria.Expression.Matches(t.GetProperty)).ToList();
+                return Store.Elements<ManagementPackUnitMonitorType>().Where(t => criteria.Expression.Matches(_ => t.Name)).ToList();
             }
         }
 
@@ -173,7 +173,7 @@ namespace Microsoft.EnterpriseManagement
         {
             lock (Store.Sync)
             {
-                return Store.Elements<ManagementPackMonitor>().Where(m => criteria.Expression.Matches(m.GetProperty)).ToList();
+                return Store.Elements<ManagementPackMonitor>().Where(m => criteria.Expression.Matches(_ => m.Name)).ToList();
             }
         }
     }

@@ -101,10 +101,7 @@ namespace Microsoft.EnterpriseManagement.Monitoring
             }
             lock (Store.Sync)
             {
-                foreach (MonitoringObject o in Affected(depth))
-                {
-                    o.Window = new MaintenanceWindow { StartTime = startUtc, ScheduledEndTime = endUtc, Reason = reason, Comments = comment };
-                }
+                Window = new MaintenanceWindow { StartTime = startUtc, ScheduledEndTime = endUtc, Reason = reason, Comments = comment };
             }
         }
 
@@ -112,10 +109,7 @@ namespace Microsoft.EnterpriseManagement.Monitoring
         {
             lock (Store.Sync)
             {
-                foreach (MonitoringObject o in Affected(depth))
-                {
-                    o.Window = null;
-                }
+                Window = null;
             }
         }
 
@@ -145,17 +139,6 @@ namespace Microsoft.EnterpriseManagement.Monitoring
                 }
             }
             return null;
-        }
-
-        // This object, and with Recursive also the objects it hosts (those whose Path is its name).
-        private IEnumerable<MonitoringObject> Affected(TraversalDepth depth)
-        {
-            var result = new List<MonitoringObject> { this };
-            if (depth == TraversalDepth.Recursive)
-            {
-                result.AddRange(Store.Objects.Where(o => o != this && Store.SameName(o.Path, DisplayName)));
-            }
-            return result;
         }
     }
 }

@@ -79,7 +79,7 @@ namespace Microsoft.EnterpriseManagement
             foreach (XElement p in root.Elements("ManagementPack"))
             {
                 string packName = (string)p.Attribute("Name");
-                var mp = new ManagementPack(packName, (string)p.Attribute("FriendlyName") ?? packName, new Version((string)p.Attribute("Version") ?? "1.0.0.0"), null);
+                var mp = new ManagementPack(packName, (string)p.Attribute("FriendlyName") ?? packName, null, null);
                 foreach (XElement e in p.Elements())
                 {
                     ManagementPackElement element = LoadElement(mp, e);
@@ -122,10 +122,10 @@ namespace Microsoft.EnterpriseManagement
                 {
                     throw new InvalidDataException("Agent " + name + " has no computer object in " + path);
                 }
-                Agents.Add(new AgentManagedComputer(computer.Id, name, (HealthState)Enum.Parse(typeof(HealthState), (string)a.Attribute("HealthState") ?? "Uninitialized")));
+                Agents.Add(new AgentManagedComputer(computer.Id, name));
             }
             PendingActions = root.Elements("PendingActions").Elements("PendingAction")
-                .Select(a => new AgentPendingAction((string)a.Attribute("AgentName"), (string)a.Attribute("Type"))).ToList();
+                .Select(a => new AgentPendingAction((string)a.Attribute("AgentName"))).ToList();
             Schedules = new List<MaintenanceSchedule>();
         }
 
@@ -168,7 +168,6 @@ namespace Microsoft.EnterpriseManagement
                 element.Id = new Guid((string)e.Attribute("Id"));
             }
             element.DisplayName = (string)e.Attribute("DisplayName");
-            element.Description = (string)e.Attribute("Description");
             return element;
         }
     }
@@ -176,8 +175,8 @@ namespace Microsoft.EnterpriseManagement
     // One comparison "Property = 'literal'" or "Property LIKE 'pattern'" ('' stands for a quote).
     internal sealed class Criteria
     {
-        public static readonly string[] ElementProperties = { "Id", "Name", "DisplayName" };
-        public static readonly string[] ObjectProperties = { "Id", "Name", "DisplayName", "Path", "PrincipalName" };
+        public static readonly string[] ElementProperties = { "Name" };
+        public static readonly string[] ObjectProperties = { "Id", "PrincipalName" };
 
         private static readonly Regex Form = new Regex(@"^\s*([A-Za-z]\w*)\s*(=|\bLIKE\b)\s*'((?:[^']|'')*)'\s*$", RegexOptions.IgnoreCase);
 

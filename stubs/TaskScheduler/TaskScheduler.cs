@@ -11,13 +11,13 @@ namespace Microsoft.Win32.TaskScheduler
 {
     public enum TaskRunLevel { LUA, Highest }
 
-    public enum TaskState { Unknown, Disabled, Queued, Ready, Running }
+    public enum TaskState { Disabled, Ready }
 
     public enum TaskCreation { Create = 2, Update = 4, CreateOrUpdate = 6 }
 
-    public enum TaskLogonType { None, Password, S4U, InteractiveToken, Group, ServiceAccount }
+    public enum TaskLogonType { Password }
 
-    public enum TaskInstancesPolicy { Parallel, Queue, IgnoreNew, StopExisting }
+    public enum TaskInstancesPolicy { StopExisting }
 
     [Flags]
     public enum DaysOfTheWeek
@@ -27,12 +27,7 @@ namespace Microsoft.Win32.TaskScheduler
     }
 
     [Flags]
-    public enum MonthsOfTheYear
-    {
-        January = 1, February = 2, March = 4, April = 8, May = 16, June = 32, July = 64,
-        August = 128, September = 256, October = 512, November = 1024, December = 2048,
-        AllMonths = 4095
-    }
+    public enum MonthsOfTheYear { AllMonths = 4095 }
 
     [Flags]
     public enum WhichWeek { FirstWeek = 1, SecondWeek = 2, ThirdWeek = 4, FourthWeek = 8, LastWeek = 16, AllWeeks = 31 }
@@ -87,7 +82,7 @@ namespace Microsoft.Win32.TaskScheduler
                 {
                     throw new FileNotFoundException("The task '" + name + "' does not exist.");
                 }
-                Task task = new Task(name, definition, userId);
+                Task task = new Task(name, definition);
                 TaskService.Registered.RemoveAll(t => Same(t.Name, name));
                 TaskService.Registered.Add(task);
                 return task;
@@ -128,18 +123,15 @@ namespace Microsoft.Win32.TaskScheduler
     {
         private bool enabled = true;
 
-        internal Task(string name, TaskDefinition definition, string userId)
+        internal Task(string name, TaskDefinition definition)
         {
             Name = name;
             Definition = definition;
-            UserId = userId;
         }
 
         public string Name { get; }
 
         public TaskDefinition Definition { get; }
-
-        internal string UserId { get; }
 
         public bool Enabled
         {
@@ -206,20 +198,20 @@ namespace Microsoft.Win32.TaskScheduler
 
     public class TaskSettings
     {
-        public TimeSpan ExecutionTimeLimit { get; set; } = TimeSpan.FromHours(72);
+        public TimeSpan ExecutionTimeLimit { get; set; }
 
-        public bool DisallowStartIfOnBatteries { get; set; } = true;
+        public bool DisallowStartIfOnBatteries { get; set; }
 
-        public bool StopIfGoingOnBatteries { get; set; } = true;
+        public bool StopIfGoingOnBatteries { get; set; }
 
         public IdleSettings IdleSettings { get; } = new IdleSettings();
 
-        public TaskInstancesPolicy MultipleInstances { get; set; } = TaskInstancesPolicy.IgnoreNew;
+        public TaskInstancesPolicy MultipleInstances { get; set; }
     }
 
     public class IdleSettings
     {
-        public bool StopOnIdleEnd { get; set; } = true;
+        public bool StopOnIdleEnd { get; set; }
     }
 
     public abstract class TaskAction
@@ -232,14 +224,11 @@ namespace Microsoft.Win32.TaskScheduler
         {
             Path = path;
             Arguments = arguments;
-            WorkingDirectory = workingDirectory;
         }
 
         public string Path { get; set; }
 
         public string Arguments { get; set; }
-
-        public string WorkingDirectory { get; set; }
 
         public override string ToString()
         {
@@ -310,11 +299,6 @@ namespace Microsoft.Win32.TaskScheduler
             }
             return string.Join(", ", parts);
         }
-
-        internal static string Months(MonthsOfTheYear months)
-        {
-            return months == MonthsOfTheYear.AllMonths ? "every month" : Names(months, m => m.ToString());
-        }
     }
 
     public class TimeTrigger : Trigger
@@ -375,7 +359,7 @@ namespace Microsoft.Win32.TaskScheduler
         {
             int[] days = DaysOfMonth ?? new int[0];
             string label = days.Length == 1 ? " on day " : " on days ";
-            return At() + label + string.Join(", ", days) + " of " + Months(MonthsOfYear);
+            return At() + label + string.Join(", ", days) + " of every month";
         }
     }
 
@@ -399,7 +383,7 @@ namespace Microsoft.Win32.TaskScheduler
             string weeks = WeeksOfMonth == WhichWeek.AllWeeks
                 ? "every"
                 : "the " + Names(WeeksOfMonth, w => w.ToString().Replace("Week", ""));
-            return At() + " on " + weeks + " " + Names(DaysOfWeek, d => d.ToString()) + " of " + Months(MonthsOfYear);
+            return At() + " on " + weeks + " " + Names(DaysOfWeek, d => d.ToString()) + " of every month";
         }
     }
 }

@@ -66,11 +66,12 @@ namespace SelfService.Tests
         public void APendingActionIsRemovedSoTheActionThenRuns()
         {
             string pending = Install("pending01.contoso.local");
-            Assert.Contains("pending01.contoso.local", pending);
+            Assert.Contains("action=\"/Agent/DeletePending\"", pending);
+            Assert.Contains("value=\"pending01.contoso.local\"", pending);
             Assert.DoesNotContain("successfully", pending);
             Assert.Contains("<strong>pending01.contoso.local</strong> successfully", Install("pending01.contoso.local"));
 
-            Assert.Contains("ServerName", site.Page("Agent/DeletePending", "ServerName", "pending02.contoso.local"));
+            Assert.Contains("<h2>Install agent</h2>", site.Page("Agent/DeletePending", "ServerName", "pending02.contoso.local"));
             Assert.Contains("<strong>pending02.contoso.local</strong> successfully", Install("pending02.contoso.local"));
         }
 

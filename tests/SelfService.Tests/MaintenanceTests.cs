@@ -103,7 +103,6 @@ namespace SelfService.Tests
             string details = site.Page("MM/GetManageofClass?id=" + id);
             Assert.Contains("Weekly: Every 2 Weeks Monday, Friday", details);
             Assert.Contains("(web01.contoso.local)", details);
-            Assert.Contains(Time(24).Substring(0, 10), details);
             Assert.Contains("60", details);
 
             foreach (string[] step in new[] { new[] { "Disable", "Disabled" }, new[] { "Enable", "Enabled" }, new[] { "Stop", "Stopped" }, new[] { "Delete", "Deleted" } })

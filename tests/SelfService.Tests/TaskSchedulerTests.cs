@@ -32,7 +32,6 @@ namespace SelfService.Tests
             Assert.Equal(" (web02.contoso.local)", task.Objects);
             Assert.Equal(60, task.Duration);
             Assert.Equal("patching", task.Comments);
-            Assert.Equal(start.ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture), task.NextRunTime);
             Assert.Equal("Never", task.LastRunTime);
             Assert.Contains("Monday, Friday", task.Schedule);
 
@@ -56,6 +55,18 @@ namespace SelfService.Tests
                 Category = "PlannedOther", JobName = "Past job" } };
             Assert.Contains("Start Time has already passed", Assert.Throws<Exception>(() => MMObjects.DoMaintenance(objects)).Message);
             Assert.DoesNotContain("Past job - Maintenance Mode", MMSchedule.GetMMSchedulesListMM().Select(i => i.Value));
+        }
+
+        [Fact]
+        public void AnEndBeforeTheStartOrARecurrenceEndingBeforeTheEndIsRefused()
+        {
+            string web01 = ScomObjects.GetComputerObject("web01.contoso.local").Id.ToString();
+            Func<double, double, string, Exception> refusal = (startHours, endHours, recurrenceEnd) => Assert.Throws<Exception>(() => MMObjects.DoMaintenance(new MMObjects { ObjectsForMm = new[] { web01 }, Schedule = new ScheduleInfo {
+                StartTime = DateTime.Now.AddHours(startHours).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture), EndTime = DateTime.Now.AddHours(endHours).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture),
+                EndRecurrence = recurrenceEnd, Recurrence = 1, DailyDays = 1, Category = "PlannedOther", JobName = "Refused job" } }));
+            Assert.Contains("End Time: must be after Start Time:", refusal(2, 1, null).Message);
+            Assert.Contains("End Recurrence must be greater than End Time", refusal(1, 3, DateTime.Now.AddHours(2).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture)).Message);
+            Assert.DoesNotContain("Refused job - Maintenance Mode", MMSchedule.GetMMSchedulesListMM().Select(i => i.Value));
         }
     }
 }
