@@ -1,8 +1,6 @@
 // Stand-in for the Operations Manager SDK, written for the SelfService portal:
 // monitoring objects, their criteria and maintenance mode.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using Microsoft.EnterpriseManagement.Common;
 using Microsoft.EnterpriseManagement.Configuration;
 

@@ -30,7 +30,7 @@ namespace SelfService.Tests
             return Options(page).First(o => o.Item2 == text).Item1;
         }
 
-        private static string Time(double hours)
+        public static string Time(double hours)
         {
             return DateTime.Now.AddHours(hours).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture);
         }

@@ -51,7 +51,7 @@ namespace SelfService.Tests
         {
             string lnx01 = ScomObjects.GetComputerObject("lnx01.contoso.local").Id.ToString();
             MMObjects objects = new MMObjects { ObjectsForMm = new[] { lnx01 }, Schedule = new ScheduleInfo {
-                StartTime = DateTime.Now.AddHours(-1).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture), EndTime = DateTime.Now.AddHours(1).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture),
+                StartTime = MaintenanceTests.Time(-1), EndTime = MaintenanceTests.Time(1),
                 Category = "PlannedOther", JobName = "Past job" } };
             Assert.Contains("Start Time has already passed", Assert.Throws<Exception>(() => MMObjects.DoMaintenance(objects)).Message);
             Assert.DoesNotContain("Past job - Maintenance Mode", MMSchedule.GetMMSchedulesListMM().Select(i => i.Value));
@@ -62,10 +62,10 @@ namespace SelfService.Tests
         {
             string web01 = ScomObjects.GetComputerObject("web01.contoso.local").Id.ToString();
             Func<double, double, string, Exception> refusal = (startHours, endHours, recurrenceEnd) => Assert.Throws<Exception>(() => MMObjects.DoMaintenance(new MMObjects { ObjectsForMm = new[] { web01 }, Schedule = new ScheduleInfo {
-                StartTime = DateTime.Now.AddHours(startHours).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture), EndTime = DateTime.Now.AddHours(endHours).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture),
+                StartTime = MaintenanceTests.Time(startHours), EndTime = MaintenanceTests.Time(endHours),
                 EndRecurrence = recurrenceEnd, Recurrence = 1, DailyDays = 1, Category = "PlannedOther", JobName = "Refused job" } }));
             Assert.Contains("End Time: must be after Start Time:", refusal(2, 1, null).Message);
-            Assert.Contains("End Recurrence must be greater than End Time", refusal(1, 3, DateTime.Now.AddHours(2).ToString("MM/dd/yyyy HH:mm", CultureInfo.InvariantCulture)).Message);
+            Assert.Contains("End Recurrence must be greater than End Time", refusal(1, 3, MaintenanceTests.Time(2)).Message);
             Assert.DoesNotContain("Refused job - Maintenance Mode", MMSchedule.GetMMSchedulesListMM().Select(i => i.Value));
         }
     }
