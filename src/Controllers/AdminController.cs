@@ -38,8 +38,13 @@ namespace SelfService.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Index(Admin Admin)
         {
+            if (!MyAuth.IsMyUserValid(User))
+            {
+                return new HttpUnauthorizedResult();
+            }
             ProcessResult myResult = new ProcessResult();
 
             string myMessage = "";

@@ -46,10 +46,18 @@ namespace SelfService.Controllers
         public ActionResult Windows(MMObjects computer)
         {
             ProcessResult pr = new ProcessResult();
-            pr = MMObjects.DoMaintenance(computer);
-            
-            Core.CreateEventLog("SCOM Schedule Maintenance for Windows Computers Schedule \"" + pr.TaskName + "\" created by " + User.Identity.Name, 131);
-            
+            try
+            {
+                pr = MMObjects.DoMaintenance(computer);
+                
+                Core.CreateEventLog("SCOM Schedule Maintenance for Windows Computers Schedule \"" + pr.TaskName + "\" created by " + User.Identity.Name, 131);
+            }
+            catch (Exception ex)
+            {
+                pr.Message = "<b>Error:</b> " + ex.Message;
+                pr.Successful = false;
+            }
+
             return PartialView("_InstallLoading", pr);
         }
 
@@ -67,8 +75,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                computerList = ScomObjects.GetWindowsComputers();
-                impersonationContext.Undo();
+                try
+                {
+                    computerList = ScomObjects.GetWindowsComputers();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
             }
             else
             {
@@ -144,8 +158,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                computerList = ScomObjects.GetUnixComputers();
-                impersonationContext.Undo();
+                try
+                {
+                    computerList = ScomObjects.GetUnixComputers();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else
@@ -221,8 +241,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                groupList = ScomObjects.GetGroups();
-                impersonationContext.Undo();
+                try
+                {
+                    groupList = ScomObjects.GetGroups();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else
@@ -296,8 +322,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                classList = ScomObjects.GetClasses();
-                impersonationContext.Undo();
+                try
+                {
+                    classList = ScomObjects.GetClasses();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else
@@ -322,8 +354,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                scomObjectList = ScomObjects.GetClassObjects(id);
-                impersonationContext.Undo();
+                try
+                {
+                    scomObjectList = ScomObjects.GetClassObjects(id);
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else
@@ -353,7 +391,14 @@ namespace SelfService.Controllers
                                 string ip = Request.UserHostAddress;
                                 if (ip != null)
                                 {
-                                    computerName = Dns.GetHostEntry(ip).HostName;
+                                    try
+                                    {
+                                        computerName = Dns.GetHostEntry(ip).HostName;
+                                    }
+                                    catch (System.Net.Sockets.SocketException)
+                                    {
+                                        computerName = ip;
+                                    }
                                 }
 
 
@@ -368,7 +413,7 @@ namespace SelfService.Controllers
                             }
                             catch (Exception)
                             {
-                                processResult.Message = "<b>Error: " + computerName + "</b> not found in SCOM or User does not have access in SCOM";
+                                processResult.Message = "<b>Error: " + HttpUtility.HtmlEncode(computerName) + "</b> not found in SCOM or User does not have access in SCOM";
                                 processResult.cssClass = "alert-danger";
                             }
 
@@ -393,7 +438,14 @@ namespace SelfService.Controllers
                         string ip = Request.UserHostAddress;
                         if (ip != null)
                         {
-                            computerName = Dns.GetHostEntry(ip).HostName;
+                            try
+                            {
+                                computerName = Dns.GetHostEntry(ip).HostName;
+                            }
+                            catch (System.Net.Sockets.SocketException)
+                            {
+                                computerName = ip;
+                            }
                         }
 
 
@@ -408,7 +460,7 @@ namespace SelfService.Controllers
                     }
                     catch (Exception)
                     {
-                        processResult.Message = "<b>Error: " + computerName + "</b> not found in SCOM or User does not have access in SCOM";
+                        processResult.Message = "<b>Error: " + HttpUtility.HtmlEncode(computerName) + "</b> not found in SCOM or User does not have access in SCOM";
                         processResult.cssClass = "alert-danger";
                     }
 
@@ -452,15 +504,23 @@ namespace SelfService.Controllers
         public ActionResult Manage(string ObjectID, string MMAction)
         {
             ProcessResult processResult = new ProcessResult();
-            if (SiteGlobal.MaintenanceMode == "2016")
+            try
             {
-                processResult = MMSchedule.ModifySchedule(ObjectID, MMAction);
+                if (SiteGlobal.MaintenanceMode == "2016")
+                {
+                    processResult = MMSchedule.ModifySchedule(ObjectID, MMAction);
+                }
+                else 
+                {
+                    processResult = MMSchedule.ModifyScheduleMM(ObjectID, MMAction);
+                }
+                Core.CreateEventLog("SCOM Managed Maintenance for Schedule \"" + ObjectID + "\" edited by " + User.Identity.Name, 144);
             }
-            else 
+            catch (Exception ex)
             {
-                processResult = MMSchedule.ModifyScheduleMM(ObjectID, MMAction);
+                processResult.Message = "<b>Error:</b> " + ex.Message;
+                processResult.Successful = false;
             }
-            Core.CreateEventLog("SCOM Managed Maintenance for Schedule \"" + ObjectID + "\" edited by " + User.Identity.Name, 144);
             return PartialView("_InstallLoading", processResult);
         }
 

@@ -302,7 +302,7 @@ namespace SelfService.Controllers
             ProcessResult pr = new ProcessResult();
             try
             {
-                ManagementGroup msg = new ManagementGroup(SiteGlobal.MSServer);
+                using ManagementGroup msg = new ManagementGroup(SiteGlobal.MSServer);
 
 
                 //sets all the info need for later function
@@ -341,8 +341,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                computerList = ScomObjects.GetWindowsComputers();
-                impersonationContext.Undo();
+                try
+                {
+                    computerList = ScomObjects.GetWindowsComputers();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else
@@ -367,8 +373,14 @@ namespace SelfService.Controllers
             {
                 WindowsImpersonationContext impersonationContext;
                 impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
-                computerList = ScomObjects.GetWindowsComputers();
-                impersonationContext.Undo();
+                try
+                {
+                    computerList = ScomObjects.GetWindowsComputers();
+                }
+                finally
+                {
+                    impersonationContext.Undo();
+                }
 
             }
             else

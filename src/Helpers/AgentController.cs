@@ -314,8 +314,14 @@ namespace SelfService.Helpers
             {
                 WindowsIdentity wi = (WindowsIdentity)User.Identity;
                 WindowsImpersonationContext wcl = wi.Impersonate();
-                myAgents = Agent.GetAgents();
-                wcl.Undo();
+                try
+                {
+                    myAgents = Agent.GetAgents();
+                }
+                finally
+                {
+                    wcl.Undo();
+                }
             }
             else
             {

@@ -22,7 +22,7 @@ namespace SelfService.Models
         /// </summary>
         public static ProcessResult AgentWork(Agent agent)
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string done;
             if (agent.Action == "Install")
             {
@@ -44,14 +44,14 @@ namespace SelfService.Models
 
         public static ProcessResult DeleteAgent(Agent agent)
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             mg.Administration.DeleteAgentManagedComputers(FindAgent(mg, agent));
             return Done("Agent deleted from", agent.ServerName);
         }
 
         public static ProcessResult ResetAgent(Agent agent)
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             mg.Administration.ResetAgents(FindAgent(mg, agent));
             return Done("Agent reset on", agent.ServerName);
         }
@@ -61,7 +61,7 @@ namespace SelfService.Models
         /// </summary>
         public static void DeletePending(string serverName)
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             List<AgentPendingAction> pending = mg.Administration.GetAgentPendingActions()
                 .Where(p => string.Equals(p.AgentName, serverName, StringComparison.OrdinalIgnoreCase)).ToList();
             mg.Administration.RejectAgentPendingActions(pending);
@@ -69,7 +69,7 @@ namespace SelfService.Models
 
         public static List<EnterpriseManagementObject> GetAgents()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             return mg.Administration.GetAgentManagedComputers().Cast<EnterpriseManagementObject>().ToList();
         }
 

@@ -33,7 +33,7 @@ namespace SelfService.Models
             {
                 throw new Exception("  No group selected");
             }
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string escapedMpName = mpName.Replace("'", "''");
             string displayName = SiteGlobal.Prefix + eventRule.ApplicationName + " event " + eventRule.EventId;
             string ruleName = mpName + "." + Core.RemoveSpecialCharacters(eventRule.ApplicationName + " " + eventRule.EventId).Replace(" ", "").Trim() + ".Rule";

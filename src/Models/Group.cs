@@ -34,7 +34,7 @@ namespace SelfService.Models
             {
                 throw new Exception("  Please Select Some Computers");
             }
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPack mp = group.ManagementPack;
             string className = mp.Name + ".Class";
             if (edit)
@@ -90,7 +90,7 @@ namespace SelfService.Models
         public static List<SelectListItem> GetComputersFromDiscovery(string mpName, List<EnterpriseManagementObject> computers)
         {
             List<string> members = new List<string>();
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPack mp = mg.ManagementPacks.GetManagementPacks(new ManagementPackCriteria("Name = '" + (mpName ?? string.Empty).Replace("'", "''") + "'")).FirstOrDefault();
             if (mp != null)
             {

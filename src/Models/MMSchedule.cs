@@ -40,7 +40,7 @@ namespace SelfService.Models
             Guid strScheduleid = new Guid(myScheduleID);
             MMSchedule ms = new MMSchedule();
 
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             var maintenanceSchedules = MaintenanceScheduleList.GetMaintenanceScheduleInfoList(mg);
             string strNextRun = "";
             string strLastRun = "";
@@ -210,7 +210,7 @@ namespace SelfService.Models
         public static List<MMSchedule> GetMMSchedules()
         {
             List<MMSchedule> ms = new List<MMSchedule>();
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             var maintenanceSchedules = MaintenanceScheduleList.GetMaintenanceScheduleInfoList(mg);
             foreach (MaintenanceScheduleList mSchedule in maintenanceSchedules)
             {
@@ -371,11 +371,11 @@ namespace SelfService.Models
 
         public static List<MMSchedule> GetMMSchedulesMM()
         {
-            TaskService scheduler = new TaskService();
+            using TaskService scheduler = new TaskService();
             TaskFolder taskFolder = scheduler.RootFolder;
             
             List<MMSchedule> ms = new List<MMSchedule>();
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             
             foreach (Microsoft.Win32.TaskScheduler.Task maintenanceSchedule in taskFolder.Tasks)
             {
@@ -474,7 +474,7 @@ namespace SelfService.Models
         public static List<SelectListItem> GetMMSchedulesList()
         {
             List<SelectListItem> items = new List<SelectListItem>();
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             var maintenanceSchedules = MaintenanceScheduleList.GetMaintenanceScheduleInfoList(mg);
             items.Add(new SelectListItem { Text = "", Value = "" });
             foreach (MaintenanceScheduleList mSchedule in maintenanceSchedules)
@@ -488,7 +488,7 @@ namespace SelfService.Models
         public static List<SelectListItem> GetMMSchedulesListMM()
         {
             List<SelectListItem> items = new List<SelectListItem>();
-            TaskService scheduler = new TaskService();
+            using TaskService scheduler = new TaskService();
             TaskFolder taskFolder = scheduler.RootFolder;
             items.Add(new SelectListItem { Text = "", Value = "" });
             foreach (Microsoft.Win32.TaskScheduler.Task maintenanceSchedule in taskFolder.Tasks)
@@ -506,7 +506,7 @@ namespace SelfService.Models
             ProcessResult result = new ProcessResult();
             string strSuccess = "Test";
             string strScheduleName = "";
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             var maintenanceSchedules = MaintenanceScheduleList.GetMaintenanceScheduleInfoList(mg);
             foreach (MaintenanceScheduleList mSchedule in maintenanceSchedules)
             {
@@ -565,7 +565,7 @@ namespace SelfService.Models
         public static ProcessResult ModifyScheduleMM(string ObjectID, string MMAction)
         {
             ProcessResult result = new ProcessResult();
-            TaskService scheduler = new TaskService();
+            using TaskService scheduler = new TaskService();
             TaskFolder taskFolder = scheduler.RootFolder;
             string strSuccess = "Test";
             foreach (Microsoft.Win32.TaskScheduler.Task maintenanceSchedule in taskFolder.Tasks)
@@ -599,6 +599,10 @@ namespace SelfService.Models
 
                 }
             }
+            if (strSuccess == "Test")
+            {
+                throw new Exception("Error");
+            }
             result.Message = "<strong>" + ObjectID + "</strong> " + strSuccess + " Successfully";
             result.Successful = true;
             return result;
@@ -606,9 +610,9 @@ namespace SelfService.Models
 
         public static void StopMM(string ObjectID)
         {
-            TaskService scheduler = new TaskService();
+            using TaskService scheduler = new TaskService();
             TaskFolder taskFolder = scheduler.RootFolder;
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
 
             foreach (Microsoft.Win32.TaskScheduler.Task maintenanceSchedule in taskFolder.Tasks)
             {
@@ -619,7 +623,7 @@ namespace SelfService.Models
                 .Cast<Match>()
                 .Select(m => m.Value)
                 .ToList();
-                    string strArgs = lstArgs[6].Replace("\"", "").TrimEnd(',');
+                    string strArgs = lstArgs[lstArgs[2] == "Self" ? 6 : 7].Replace("\"", "").TrimEnd(',');
                     var meScheduleObjects = strArgs.Split(',').ToList();
                     foreach (var obj in meScheduleObjects)
                     {
@@ -669,7 +673,7 @@ namespace SelfService.Models
             {
                 throw new Exception("  End Time: must be after Start Time:");
             }
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string strFrequency = "";
             MaintenanceSchedule newSchedule = new MaintenanceSchedule(mg);
             List<Guid> sInstanceIds = computers.ObjectsForMm.Select(Guid.Parse).ToList();
@@ -758,7 +762,7 @@ namespace SelfService.Models
             {
                 throw new Exception("  End Time: must be after Start Time:");
             }
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string strFrequency = "";
             
             List<Guid> sInstanceIds = computers.ObjectsForMm.Select(Guid.Parse).ToList();
@@ -772,7 +776,7 @@ namespace SelfService.Models
             {
                 strComputerName = strComputerName + " (+ " + (sInstanceIds.Count - 1) + " Additional)";
             }
-            TaskService taskService = new TaskService();
+            using TaskService taskService = new TaskService();
             TaskDefinition td = taskService.NewTask();
             td.Principal.RunLevel = TaskRunLevel.Highest;
             switch (computers.Schedule.Recurrence)
@@ -801,6 +805,10 @@ namespace SelfService.Models
                     break;
                 case 2:
                     strFrequency = " - Weekly";
+                    if (computers.Schedule.SelectedWeeklyDaysArr == null || computers.Schedule.SelectedWeeklyDaysArr.Length == 0)
+                    {
+                        throw new Exception("  Please Select Some Days");
+                    }
                     var daysOfTheWeek = new List<DaysOfTheWeek>();
                     foreach (var selectedWeeklyDate in computers.Schedule.SelectedWeeklyDaysArr)
                     {
@@ -995,7 +1003,7 @@ namespace SelfService.Models
                 strMin = "6";
             }
             string strHrs = "Hour";
-            int intHr = Convert.ToInt32(strMin)/60;
+            double intHr = Math.Round(Convert.ToDouble(strMin) / 60, 2);
             if (intHr > 1)
             {
                 strHrs = "Hours";
@@ -1028,7 +1036,7 @@ namespace SelfService.Models
                 }
                 else
                 {
-                    result.Message = "Unknown parameter for MMAction<b>" + MMAction + "</b>";
+                    result.Message = "Unknown parameter for MMAction<b>" + System.Web.HttpUtility.HtmlEncode(MMAction) + "</b>";
                     result.cssClass = "alert-danger";
                 }
             }

@@ -37,7 +37,7 @@ namespace SelfService.Models
         public static ManagementPack CreateMyMp(MP myMp)
 
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
 
             Version yo = new Version("1.0.0.1");
             ManagementPackFileStore fileStore = new ManagementPackFileStore();
@@ -72,7 +72,7 @@ namespace SelfService.Models
         public static SelectList GetManagementPacks()
         {
 
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             // Only packs whose name ends in ".SS" count as self-service groups.
             IList<ManagementPack> lstMP = mg.ManagementPacks.GetManagementPacks(new ManagementPackCriteria("Name LIKE '%.SS'"));
             List<ManagementPack> lstMP1 = new List<ManagementPack>();

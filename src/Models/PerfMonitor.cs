@@ -73,7 +73,7 @@ namespace SelfService.Models
            // Monitor id is the pack name plus the cleaned counter name, so two monitors on the
            // same counter in one pack collide.
            string monitorName = MpName + "." + Core.RemoveSpecialCharacters(counterName).Replace(" ", "").Trim() + ".Monitor";
-           ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+           using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
 
            // This check runs after MpName was already concatenated above, which tolerates null; it
            // must stay before the Replace calls below.
@@ -117,7 +117,7 @@ namespace SelfService.Models
            perfMonitors.AlertSettings.AlertParameter5 = "$Data/Context/TimeSampled$";
            ManagementPackStringResource myresource = new ManagementPackStringResource(mp, monitorName + ".AlertMessage");
            myresource.DisplayName = displayName + " has breached a threshold";
-           myresource.Description = "Instance {0} Object {1} Counter {2} Has a value {3} At time {4}";
+           myresource.Description = "Object {0} Counter {1} Instance {2} Has a value {3} At time {4}";
            perfMonitors.AlertSettings.AlertMessage = myresource;
 
 

@@ -62,7 +62,7 @@ namespace SelfService.Models
             string toleranceType = "Absolute";
             string MaximumSampleSeparation = "1"; 
 
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string displayName = SiteGlobal.Prefix + "collect " + counterName;
             ProcessResult pr = new ProcessResult();
             String error = "";

@@ -12,7 +12,8 @@ namespace SelfService.Models
 {
     /// <summary>
     /// Builds lists of monitored objects for the portal; every method opens its own ManagementGroup
-    /// connection to SiteGlobal.MSServer.
+    /// connection to SiteGlobal.MSServer and disposes it on return, but for GetComputerObject,
+    /// whose callers set the maintenance mode of the computer it returns through that connection.
     /// </summary>
     public class ScomObjects
     {
@@ -20,7 +21,7 @@ namespace SelfService.Models
         public string objguid { get; set; }
         public static List<EnterpriseManagementObject> GetWindowsComputers()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPackClass Windowsclass = mg.EntityTypes.GetClass(SystemMonitoringClass.WindowsComputer);
             List<EnterpriseManagementObject> objects = new List<EnterpriseManagementObject>();
             ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
@@ -45,7 +46,7 @@ namespace SelfService.Models
         /// </summary>
         public static List<EnterpriseManagementObject> GetUnixComputers()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPackClass Unixclass = mg.EntityTypes.GetClass(SystemMonitoringClass.UnixComputer);
             List<EnterpriseManagementObject> objects = new List<EnterpriseManagementObject>();
             ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
@@ -57,7 +58,7 @@ namespace SelfService.Models
         }
         public static List<EnterpriseManagementObject> GetGroups()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPackClass GroupClass = mg.EntityTypes.GetClass(SystemClass.Group);
             List<EnterpriseManagementObject> objects = new List<EnterpriseManagementObject>();
             ObjectQueryOptions options = new ObjectQueryOptions(ObjectPropertyRetrievalBehavior.All);
@@ -68,7 +69,7 @@ namespace SelfService.Models
         }
         public static List<ManagementPackClass> GetClasses()
         {
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             var classes = mg.EntityTypes.GetClasses();
             return classes.OrderBy(o => o.DisplayName).ToList();
         }
@@ -79,7 +80,7 @@ namespace SelfService.Models
         public static List<ScomObjects> GetClassObjects(string currentClassId)
         {
             List<ScomObjects> ObjClassobjects = new List<ScomObjects>();
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPackClass currentClass = mg.EntityTypes.GetClass(new Guid(currentClassId));
 
 
@@ -146,6 +147,7 @@ namespace SelfService.Models
             // returned.
             if (monitorbojects.Count< 1)
             {
+                mg.Dispose();
                 throw new Exception(" Computer not Found");
 
             }

@@ -30,7 +30,7 @@ namespace SelfService.Models
             string MonitorName = SiteGlobal.Prefix +serviceMonitor.ServiceName + " service";
             ProcessResult result = new ProcessResult();
             string message = "";
-            ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             // Checked before the criteria strings are built, because Replace would throw
             // NullReferenceException on a null name.
             if (mpName == null)

@@ -24,7 +24,8 @@ namespace SelfService.Models
         public static SelectList GetTargetClasses()
         {
 
-            IList<ManagementPackClass> classes = new ManagementGroup(SiteGlobal.MSServer).EntityTypes.GetClasses();
+            using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
+            IList<ManagementPackClass> classes = mg.EntityTypes.GetClasses();
             List<ManagementPackClass> classList = new List<ManagementPackClass>();
             foreach (ManagementPackClass c in classes)
             {

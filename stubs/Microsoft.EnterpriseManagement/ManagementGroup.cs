@@ -12,7 +12,7 @@ using Microsoft.EnterpriseManagement.Monitoring;
 namespace Microsoft.EnterpriseManagement
 {
     // Every instance, whatever its server name, works on the one in-memory group of the process.
-    public class ManagementGroup
+    public class ManagementGroup : IDisposable
     {
         public ManagementGroup(string serverName)
         {
@@ -29,6 +29,10 @@ namespace Microsoft.EnterpriseManagement
         public ManagementPackManagement ManagementPacks { get; private set; }
         public MonitoringManagement Monitoring { get; private set; }
         public AgentAdministration Administration { get; private set; }
+
+        public void Dispose()
+        {
+        }
 
         public IList<ManagementPackModuleType> GetMonitoringModuleTypes(string name)
         {

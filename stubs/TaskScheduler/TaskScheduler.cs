@@ -32,7 +32,7 @@ namespace Microsoft.Win32.TaskScheduler
     [Flags]
     public enum WhichWeek { FirstWeek = 1, SecondWeek = 2, ThirdWeek = 4, FourthWeek = 8, LastWeek = 16, AllWeeks = 31 }
 
-    public class TaskService
+    public class TaskService : IDisposable
     {
         internal static readonly object Sync = new object();
         internal static readonly List<Task> Registered = new List<Task>();
@@ -40,6 +40,10 @@ namespace Microsoft.Win32.TaskScheduler
         public TaskFolder RootFolder => new TaskFolder();
 
         public TaskDefinition NewTask() => new TaskDefinition();
+
+        public void Dispose()
+        {
+        }
     }
 
     public class TaskFolder

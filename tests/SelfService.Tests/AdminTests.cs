@@ -1,7 +1,12 @@
 using System.IO;
 using System.Net;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
 using System.Xml.Linq;
+using SelfService.Controllers;
 using SelfService.Models;
 using Xunit;
 
@@ -29,6 +34,12 @@ namespace SelfService.Tests
             return null;
         }
 
+        /// <summary>The settings form's anti-forgery token, from a fresh Admin page.</summary>
+        private string Token()
+        {
+            return Regex.Match(site.Page("Admin/Index"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
+        }
+
         [Fact]
         public void DefaultPageShowsTheMenu()
         {
@@ -42,7 +53,7 @@ namespace SelfService.Tests
         public void SettingsAreSavedAndShownAndHideTheirMenuSections()
         {
             Assert.Contains("value=\"60\"", site.Page("Admin/Index"));
-            string saved = site.Page("Admin/Index", "EnableAgent", "false", "EnableMonitoring", "false", "EnableMM", "true",
+            string saved = site.Page("Admin/Index", "__RequestVerificationToken", Token(), "EnableAgent", "false", "EnableMonitoring", "false", "EnableMM", "true",
                 "InstantMmMin", "45", "Prefix", "SS ", "MsServers", "scom01.contoso.local,other01");
             Assert.Contains("Configuration has been updated sucessfully", saved);
             try
@@ -57,9 +68,21 @@ namespace SelfService.Tests
             }
             finally
             {
-                site.Page("Admin/Index", "EnableAgent", "true", "EnableMonitoring", "true", "EnableMM", "true",
+                site.Page("Admin/Index", "__RequestVerificationToken", Token(), "EnableAgent", "true", "EnableMonitoring", "true", "EnableMM", "true",
                     "InstantMmMin", "60", "Prefix", "SS ", "MsServers", "scom01.contoso.local");
             }
+        }
+
+        [Fact]
+        public void SettingsAreRefusedWithoutTheFormsTokenOrToAUserOutsideTheAdminGroup()
+        {
+            Assert.Equal(HttpStatusCode.InternalServerError, site.Send("Admin/Index", "InstantMmMin", "45", "Prefix", "SS ", "MsServers", "other01").StatusCode);
+            Assert.Equal("60", Setting("InstantMin"));
+
+            InProcess.Start();
+            AdminController admin = new AdminController();
+            admin.ControllerContext = new ControllerContext(new HttpContextWrapper(HttpContext.Current), new RouteData(), admin);
+            Assert.IsType<HttpUnauthorizedResult>(admin.Index(new Admin { InstantMmMin = "45", Prefix = "SS ", MsServers = "other01" }));
         }
 
         [Fact]

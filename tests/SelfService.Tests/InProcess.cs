@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using System.Security.Principal;
 using System.Web;
+using Xunit;
+
+// InProcess.Start and a test of the x86 program folder set this process's environment.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelfService.Tests
 {

@@ -1,5 +1,8 @@
 using System;
 using System.Linq;
+using Microsoft.EnterpriseManagement;
+using Microsoft.EnterpriseManagement.Configuration;
+using SelfService.Models;
 using Xunit;
 
 namespace SelfService.Tests
@@ -59,6 +62,21 @@ namespace SelfService.Tests
             string again = site.Page("Monitoring/CreatePerfMonitor", monitor);
             Assert.Contains("<b>Error:</b>", again);
             Assert.Contains(group + ".ProcessorTime.Monitor", again);
+        }
+
+        [Fact]
+        public void APerformanceMonitorsAlertNamesEachValueRightly()
+        {
+            InProcess.Start();
+            Models.Group group = new Models.Group { GroupName = "Alerts", ComputersForGroup = new[] { "web01.contoso.local" } };
+            group.ManagementPack = MP.CreateMyMp(new MP { ManagementPackName = group.GroupName });
+            Models.Group.CreateGroup(group, false);
+            PerfMonitor.CreatePerfMonitor(new PerfMonitor { CounterName = "% Processor Time", ObjectName = "Processor", InstanceName = "_Total", Threshold = "90", MpName = group.ManagementPack.Name });
+
+            ManagementPackMonitorAlertSettings alert = ((ManagementPackUnitMonitor)new ManagementGroup("localhost").Monitoring
+                .GetMonitors(new ManagementPackMonitorCriteria("Name = '" + group.ManagementPack.Name + ".ProcessorTime.Monitor'"))[0]).AlertSettings;
+            string text = string.Format(alert.AlertMessage.Description, alert.AlertParameter1, alert.AlertParameter2, alert.AlertParameter3, alert.AlertParameter4, alert.AlertParameter5);
+            Assert.Contains("Object $Data/Context/ObjectName$ Counter $Data/Context/CounterName$ Instance $Data/Context/InstanceName$", text);
         }
 
         [Fact]

@@ -47,6 +47,25 @@ namespace SelfService.Tests
         }
 
         [Fact]
+        public void StoppingATaskUnderTheX86ProgramFolderTakesItsObjectsOutOfMaintenanceMode()
+        {
+            Environment.SetEnvironmentVariable("programfiles", @"C:\Program Files (x86)");
+            try
+            {
+                string lnx02 = ScomObjects.GetComputerObject("lnx02.contoso.local").Id.ToString();
+                MMObjects.DoMaintenance(new MMObjects { ObjectsForMm = new[] { lnx02 }, Schedule = new ScheduleInfo {
+                    StartTime = MaintenanceTests.Time(24), EndTime = MaintenanceTests.Time(25), Category = "PlannedOther", JobName = "x86 job" } });
+                MMSchedule.StartInstantMM("lnx02.contoso.local", "30", "start");
+                Assert.Contains("Stopped Successfully", MMSchedule.ModifyScheduleMM("x86 job - Maintenance Mode", "Stop").Message);
+                Assert.False(ScomObjects.GetComputerObject("lnx02.contoso.local").InMaintenanceMode);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("programfiles", @"C:\Program Files");
+            }
+        }
+
+        [Fact]
         public void AStartInThePastCreatesNoTask()
         {
             string lnx01 = ScomObjects.GetComputerObject("lnx01.contoso.local").Id.ToString();
