@@ -61,7 +61,7 @@ namespace SelfService.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("programfiles", @"C:\Program Files");
+                InProcess.Start();
             }
         }
 
