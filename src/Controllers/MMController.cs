@@ -24,7 +24,7 @@ namespace SelfService.Controllers
                     if (SiteGlobal.LicensedUsers.ToLower().Contains(CurrentUser))//check active directory username if LicensedUsers contains this
                     {
                         MMObjects computer = new MMObjects();
-                        computer.ObjectParmeter = computers;
+                        computer.ObjectParameter = computers;
                         return View(computer);
                     }//if not redirect to add user page
                     else
@@ -35,7 +35,7 @@ namespace SelfService.Controllers
                 else if (Quarovel.CheckLicense().LicenseType == "Trial" || Quarovel.CheckLicense().LicenseType == "MMOld")
                 {
                     MMObjects computer = new MMObjects();
-                    computer.ObjectParmeter = computers;
+                    computer.ObjectParameter = computers;
                     return View(computer);
                 }
             }
@@ -107,7 +107,7 @@ namespace SelfService.Controllers
                     {
 
                         MMObjects computer = new MMObjects();
-                        computer.ObjectParmeter = computers;
+                        computer.ObjectParameter = computers;
                         return View(computer);
 
                     }//if not redirect to add user page
@@ -119,7 +119,7 @@ namespace SelfService.Controllers
                 else if (Quarovel.CheckLicense().LicenseType == "Trial" || Quarovel.CheckLicense().LicenseType == "MMOld")
                 {
                     MMObjects computer = new MMObjects();
-                    computer.ObjectParmeter = computers;
+                    computer.ObjectParameter = computers;
                     return View(computer);
                 }
             }
@@ -192,7 +192,7 @@ namespace SelfService.Controllers
 
 
                         MMObjects group = new MMObjects();
-                        group.ObjectParmeter = groups;
+                        group.ObjectParameter = groups;
                         return View(group);
 
                     }//if not redirect to add user page
@@ -204,7 +204,7 @@ namespace SelfService.Controllers
                 else if (Quarovel.CheckLicense().LicenseType == "Trial" || Quarovel.CheckLicense().LicenseType == "MMOld")
                 {
                     MMObjects group = new MMObjects();
-                    group.ObjectParmeter = groups;
+                    group.ObjectParameter = groups;
                     return View(group);
                 }
             }
@@ -273,7 +273,7 @@ namespace SelfService.Controllers
                     if (SiteGlobal.LicensedUsers.ToLower().Contains(CurrentUser))//check active directory username if LicensedUsers contains this
                     {
                         MMObjects group = new MMObjects();
-                        group.ObjectParmeter = groups;
+                        group.ObjectParameter = groups;
                         return View(group);
                     }
                     else
@@ -284,7 +284,7 @@ namespace SelfService.Controllers
                 else if (Quarovel.CheckLicense().LicenseType == "Trial" || Quarovel.CheckLicense().LicenseType == "MMOld")
                 {
                     MMObjects group = new MMObjects();
-                    group.ObjectParmeter = groups;
+                    group.ObjectParameter = groups;
                     return View(group);
                 }
             }

@@ -4,7 +4,7 @@ namespace SelfService.Models
     {
         public string[] ObjectsForMm { get; set; }
         public ScheduleInfo Schedule { get; set; }
-        public string ObjectParmeter { get; set; }
+        public string ObjectParameter { get; set; }
 
         public static ProcessResult DoMaintenance(MMObjects objects)
         {

@@ -102,7 +102,7 @@ namespace SelfService.Models
 
                 int freqType = ObjSchedule.ScheduleRecurrence.FreqType;
                 string strFreq = "";
-                string strFrequency = GetFrequncyType(freqType);
+                string strFrequency = GetFrequencyType(freqType);
 
                 if (freqType == 4)
                 {
@@ -242,7 +242,7 @@ namespace SelfService.Models
 
                 int freqType = ObjSchedule.ScheduleRecurrence.FreqType;
                 string strFreq = "";
-                string strFrequency = GetFrequncyType(freqType);
+                string strFrequency = GetFrequencyType(freqType);
 
                 if (freqType == 4)
                 {
@@ -450,7 +450,7 @@ namespace SelfService.Models
             return ms;
 
         }
-        public static string GetFrequncyType(int freqType)
+        public static string GetFrequencyType(int freqType)
         {
             string strFreq = "None";
             switch (freqType)

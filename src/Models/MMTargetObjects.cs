@@ -44,19 +44,19 @@ namespace SelfService.Models
 
         /// <summary>
         /// Builds dropdown items from management objects, keeping display names as shown but
-        /// matching them in lower case. Items whose lowered name is in splitobejctNames come back
+        /// matching them in lower case. Items whose lowered name is in splitObjectNames come back
         /// pre-selected, so callers must lower-case the names they pass.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<EnterpriseManagementObject> omComputers, string[] splitobejctNames)
+        public static List<SelectListItem> GetTargetObjects(List<EnterpriseManagementObject> omComputers, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();
             foreach (EnterpriseManagementObject var in omComputers)
             {
                 // A null name array is allowed and simply leaves every item unselected.
-                if (splitobejctNames != null)
+                if (splitObjectNames != null)
                 {
-                    if (splitobejctNames.Contains(var.DisplayName.ToLower()))
+                    if (splitObjectNames.Contains(var.DisplayName.ToLower()))
                     {
                         TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString(), Selected = true });
                     }
@@ -78,15 +78,15 @@ namespace SelfService.Models
         /// <summary>
         /// Same selection rule as the object overload, applied to class definitions.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<ManagementPackClass> omComputers, string[] splitobejctNames)
+        public static List<SelectListItem> GetTargetObjects(List<ManagementPackClass> omComputers, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();
             foreach (ManagementPackClass var in omComputers)
             {
-                if (splitobejctNames != null)
+                if (splitObjectNames != null)
                 {
-                    if (splitobejctNames.Contains(var.DisplayName.ToLower()))
+                    if (splitObjectNames.Contains(var.DisplayName.ToLower()))
                     {
                         TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString(), Selected = true });
                     }
@@ -107,7 +107,7 @@ namespace SelfService.Models
         /// The name array is ignored here; no item is ever pre-selected. The value is objguid as
         /// given, with no parsing.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<ScomObjects> omComputers, string[] splitobejctNames)
+        public static List<SelectListItem> GetTargetObjects(List<ScomObjects> omComputers, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();

@@ -79,7 +79,7 @@ namespace SelfService.Models
         /// </summary>
         public static List<ScomObjects> GetClassObjects(string currentClassId)
         {
-            List<ScomObjects> ObjClassobjects = new List<ScomObjects>();
+            List<ScomObjects> classObjects = new List<ScomObjects>();
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             ManagementPackClass currentClass = mg.EntityTypes.GetClass(new Guid(currentClassId));
 
@@ -103,7 +103,7 @@ namespace SelfService.Models
                 {
                     displayname = ob.DisplayName;
                 }
-                ObjClassobjects.Add(new ScomObjects()
+                classObjects.Add(new ScomObjects()
                 {
 
                     objname = displayname,
@@ -111,7 +111,7 @@ namespace SelfService.Models
                 });
             }
 
-            return ObjClassobjects;
+            return classObjects;
         }
         /// <summary>
         /// Looks a computer up by principal name among both Windows and Unix computers. Windows
@@ -127,25 +127,25 @@ namespace SelfService.Models
             string criteriaXml = "PrincipalName = '" + (serverName ?? string.Empty).Replace("'", "''") + "'";
             ReadOnlyCollection<MonitoringObject> objects = mg.GetMonitoringObjects(new MonitoringObjectCriteria(criteriaXml, Windowsclass));
             ReadOnlyCollection<MonitoringObject> Unixobjects = mg.GetMonitoringObjects(new MonitoringObjectCriteria(criteriaXml, Unixclass));
-            List<MonitoringObject> monitorbojects = new List<MonitoringObject>();
+            List<MonitoringObject> monitoringObjects = new List<MonitoringObject>();
             foreach(MonitoringObject ob in objects)
             {
-                monitorbojects.Add(ob);
+                monitoringObjects.Add(ob);
             }
 
             foreach (MonitoringObject ob in Unixobjects)
             {
-                monitorbojects.Add(ob);
+                monitoringObjects.Add(ob);
             }
             // The names in MSServers can never be returned, even when they match exactly.
             string[] servers = SiteGlobal.MSServers.Split(',');
             foreach (string oneServer in servers)
             {
-                monitorbojects.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
+                monitoringObjects.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
             };
             // Throws when nothing is left after the filtering; otherwise only the first match is
             // returned.
-            if (monitorbojects.Count< 1)
+            if (monitoringObjects.Count< 1)
             {
                 mg.Dispose();
                 throw new Exception(" Computer not Found");
@@ -153,7 +153,7 @@ namespace SelfService.Models
             }
             else
             {
-                return monitorbojects[0];
+                return monitoringObjects[0];
             }
 
         }
