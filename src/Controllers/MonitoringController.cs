@@ -302,7 +302,7 @@ namespace SelfService.Controllers
             ProcessResult pr = new ProcessResult();
             try
             {
-                using ManagementGroup msg = new ManagementGroup(SiteGlobal.MSServer);
+                using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
 
 
                 //sets all the info need for later function
@@ -312,7 +312,7 @@ namespace SelfService.Controllers
                 }
                 else
                 {
-                    ManagementPack managementPack = msg.ManagementPacks.GetManagementPacks(new ManagementPackCriteria("Name = '" + myGroup.MpName.Replace("'", "''") + "'"))[0];
+                    ManagementPack managementPack = mg.ManagementPacks.GetManagementPacks(new ManagementPackCriteria("Name = '" + myGroup.MpName.Replace("'", "''") + "'"))[0];
                     myGroup.ManagementPack = managementPack;
                     myGroup.MpIdName = myGroup.ManagementPack.Name;
                     myGroup.MpName = myGroup.ManagementPack.DisplayName;
@@ -356,13 +356,13 @@ namespace SelfService.Controllers
                 computerList = ScomObjects.GetWindowsComputers();
             }
 
-            List<SelectListItem> items2 = new List<SelectListItem>();
+            List<SelectListItem> computerItems = new List<SelectListItem>();
             foreach (EnterpriseManagementObject item in computerList)
             {
-                items2.Add(new SelectListItem { Text = (item.DisplayName), Value = item.DisplayName }); //We use the Display name in this specific one as we make class criteria of hostnames
+                computerItems.Add(new SelectListItem { Text = (item.DisplayName), Value = item.DisplayName }); //We use the Display name in this specific one as we make class criteria of hostnames
             }
 
-            return PartialView("_TargetComputersPartial", items2);
+            return PartialView("_TargetComputersPartial", computerItems);
         }
 
         //Get the computers of the selected custom group

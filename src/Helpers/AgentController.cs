@@ -313,14 +313,14 @@ namespace SelfService.Helpers
             if (SiteGlobal.SCOMAuth == true)
             {
                 WindowsIdentity wi = (WindowsIdentity)User.Identity;
-                WindowsImpersonationContext wcl = wi.Impersonate();
+                WindowsImpersonationContext impersonationContext = wi.Impersonate();
                 try
                 {
                     myAgents = Agent.GetAgents();
                 }
                 finally
                 {
-                    wcl.Undo();
+                    impersonationContext.Undo();
                 }
             }
             else

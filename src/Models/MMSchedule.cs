@@ -37,7 +37,7 @@ namespace SelfService.Models
 
         public static MMSchedule GetOneMMSchedule(string myScheduleID)
         {
-            Guid strScheduleid = new Guid(myScheduleID);
+            Guid scheduleId = new Guid(myScheduleID);
             MMSchedule ms = new MMSchedule();
 
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
@@ -73,7 +73,7 @@ namespace SelfService.Models
             }
             try
             {
-                MaintenanceSchedule ObjSchedule = MaintenanceSchedule.GetMaintenanceScheduleById(strScheduleid, mg);
+                MaintenanceSchedule ObjSchedule = MaintenanceSchedule.GetMaintenanceScheduleById(scheduleId, mg);
 
                 string strComputers = "";
                 foreach (Guid mm in ObjSchedule.MonitoringObjects)
@@ -122,32 +122,32 @@ namespace SelfService.Models
                     };
                     string strDOW = "";
                     List<string> listDays = new List<string>();
-                    WeeklyRecurrence wkTest = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
-                    if (wkTest.DaysOfWeek.Monday == true)
+                    WeeklyRecurrence weeklyRecurrence = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
+                    if (weeklyRecurrence.DaysOfWeek.Monday == true)
                     {
                         listDays.Add("Monday");
                     }
-                    if (wkTest.DaysOfWeek.Tuesday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Tuesday == true)
                     {
                         listDays.Add("Tuesday");
                     }
-                    if (wkTest.DaysOfWeek.Wednesday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Wednesday == true)
                     {
                         listDays.Add("Wednesday");
                     }
-                    if (wkTest.DaysOfWeek.Thursday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Thursday == true)
                     {
                         listDays.Add("Thursday");
                     }
-                    if (wkTest.DaysOfWeek.Friday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Friday == true)
                     {
                         listDays.Add("Friday");
                     }
-                    if (wkTest.DaysOfWeek.Saturday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Saturday == true)
                     {
                         listDays.Add("Saturday");
                     }
-                    if (wkTest.DaysOfWeek.Sunday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Sunday == true)
                     {
                         listDays.Add("Sunday");
                     }
@@ -161,32 +161,32 @@ namespace SelfService.Models
                 else if (freqType == 16)
                 {
                     string strMonthly = "";
-                    MonthlyRecurrence mtTest = ObjSchedule.ScheduleRecurrence as MonthlyRecurrence;
-                    strMonthly = ": On day " + mtTest.Day;
+                    MonthlyRecurrence monthlyRecurrence = ObjSchedule.ScheduleRecurrence as MonthlyRecurrence;
+                    strMonthly = ": On day " + monthlyRecurrence.Day;
 
-                    if (mtTest.MonthFreq == 1)
+                    if (monthlyRecurrence.MonthFreq == 1)
                     {
                         strMonthly = strMonthly + " every month";
                     }
-                    else if (mtTest.MonthFreq > 1)
+                    else if (monthlyRecurrence.MonthFreq > 1)
                     {
-                        strMonthly = strMonthly + " every " + mtTest.MonthFreq + " months";
+                        strMonthly = strMonthly + " every " + monthlyRecurrence.MonthFreq + " months";
                     }
                     strFrequency = strFrequency + strMonthly;
                 }
                 else if (freqType == 32)
                 {
                     string strMonthly = "";
-                    MonthlyDOWRecurrence mtdTest = ObjSchedule.ScheduleRecurrence as MonthlyDOWRecurrence;
-                    strMonthly = mtdTest.WhichWeek.ToString().Replace("Week","") + " " + mtdTest.DayOfWeek;
+                    MonthlyDOWRecurrence monthlyDOWRecurrence = ObjSchedule.ScheduleRecurrence as MonthlyDOWRecurrence;
+                    strMonthly = monthlyDOWRecurrence.WhichWeek.ToString().Replace("Week","") + " " + monthlyDOWRecurrence.DayOfWeek;
 
-                    if (mtdTest.MonthFreq == 1)
+                    if (monthlyDOWRecurrence.MonthFreq == 1)
                     {
                         strMonthly = strMonthly + " every month";
                     }
-                    else if (mtdTest.MonthFreq > 1)
+                    else if (monthlyDOWRecurrence.MonthFreq > 1)
                     {
-                        strMonthly = strMonthly + " every " + mtdTest.MonthFreq + " months";
+                        strMonthly = strMonthly + " every " + monthlyDOWRecurrence.MonthFreq + " months";
                     }
                     strFrequency = "Monthly: " + strMonthly;
                 }
@@ -262,32 +262,32 @@ namespace SelfService.Models
                     };
                     string strDOW = "";
                     List<string> listDays = new List<string>();
-                    WeeklyRecurrence wkTest = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
-                    if (wkTest.DaysOfWeek.Monday == true)
+                    WeeklyRecurrence weeklyRecurrence = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
+                    if (weeklyRecurrence.DaysOfWeek.Monday == true)
                     {
                         listDays.Add("Monday");
                     }
-                    if (wkTest.DaysOfWeek.Tuesday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Tuesday == true)
                     {
                         listDays.Add("Tuesday");
                     }
-                    if (wkTest.DaysOfWeek.Wednesday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Wednesday == true)
                     {
                         listDays.Add("Wednesday");
                     }
-                    if (wkTest.DaysOfWeek.Thursday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Thursday == true)
                     {
                         listDays.Add("Thursday");
                     }
-                    if (wkTest.DaysOfWeek.Friday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Friday == true)
                     {
                         listDays.Add("Friday");
                     }
-                    if (wkTest.DaysOfWeek.Saturday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Saturday == true)
                     {
                         listDays.Add("Saturday");
                     }
-                    if (wkTest.DaysOfWeek.Sunday == true)
+                    if (weeklyRecurrence.DaysOfWeek.Sunday == true)
                     {
                         listDays.Add("Sunday");
                     }
@@ -301,32 +301,32 @@ namespace SelfService.Models
                 else if (freqType == 16)
                 {
                     string strMonthly = "";
-                    MonthlyRecurrence mtTest = ObjSchedule.ScheduleRecurrence as MonthlyRecurrence;
-                    strMonthly = ": On day " + mtTest.Day;
+                    MonthlyRecurrence monthlyRecurrence = ObjSchedule.ScheduleRecurrence as MonthlyRecurrence;
+                    strMonthly = ": On day " + monthlyRecurrence.Day;
 
-                    if (mtTest.MonthFreq == 1)
+                    if (monthlyRecurrence.MonthFreq == 1)
                     {
                         strMonthly = strMonthly + " every month";
                     }
-                    else if (mtTest.MonthFreq > 1)
+                    else if (monthlyRecurrence.MonthFreq > 1)
                     {
-                        strMonthly = strMonthly + " every " + mtTest.MonthFreq + " months";
+                        strMonthly = strMonthly + " every " + monthlyRecurrence.MonthFreq + " months";
                     }
                     strFrequency = strFrequency + strMonthly;
                 }
                 else if (freqType == 32)
                 {
                     string strMonthly = "";
-                    MonthlyDOWRecurrence mtdTest = ObjSchedule.ScheduleRecurrence as MonthlyDOWRecurrence;
-                    strMonthly = mtdTest.WhichWeek.ToString().Replace("Week", "") + " " + mtdTest.DayOfWeek;
+                    MonthlyDOWRecurrence monthlyDOWRecurrence = ObjSchedule.ScheduleRecurrence as MonthlyDOWRecurrence;
+                    strMonthly = monthlyDOWRecurrence.WhichWeek.ToString().Replace("Week", "") + " " + monthlyDOWRecurrence.DayOfWeek;
 
-                    if (mtdTest.MonthFreq == 1)
+                    if (monthlyDOWRecurrence.MonthFreq == 1)
                     {
                         strMonthly = strMonthly + " every month";
                     }
-                    else if (mtdTest.MonthFreq > 1)
+                    else if (monthlyDOWRecurrence.MonthFreq > 1)
                     {
-                        strMonthly = strMonthly + " every " + mtdTest.MonthFreq + " months";
+                        strMonthly = strMonthly + " every " + monthlyDOWRecurrence.MonthFreq + " months";
                     }
                     strFrequency = "Monthly: " + strMonthly;
                 }
@@ -412,8 +412,8 @@ namespace SelfService.Models
                         strArgs = lstArgs[7].Replace("\"", "").TrimEnd(',');
                         intMinutes = Convert.ToInt32(lstArgs[8]);
                     }
-                    var meScheduleObjects = strArgs.Split(',').ToList();
-                    foreach (var obj in meScheduleObjects)
+                    var scheduleObjects = strArgs.Split(',').ToList();
+                    foreach (var obj in scheduleObjects)
                     {
                         if (!string.IsNullOrEmpty(obj))
                         {
@@ -514,13 +514,13 @@ namespace SelfService.Models
                 if (mSchedule.ScheduleId.ToString() == ObjectID)
                 {
                     strScheduleName = ObjSchedule.ScheduleName;
-                    IList<Guid> guid = new List<Guid>();
-                    guid.Add(new Guid(mSchedule.ScheduleId.ToString()));
+                    IList<Guid> scheduleIds = new List<Guid>();
+                    scheduleIds.Add(new Guid(mSchedule.ScheduleId.ToString()));
                     if (MMAction == "Stop")
                     {
                         if (ObjSchedule.Status == MaintenanceScheduleStatus.Running)
                         {
-                            MaintenanceSchedule.StopMaintenanceSchedule(guid, mg);
+                            MaintenanceSchedule.StopMaintenanceSchedule(scheduleIds, mg);
                         }
                         strSuccess = "Stopped";
                     }
@@ -530,18 +530,18 @@ namespace SelfService.Models
                         {
                             if (MMAction == "Delete")
                             {
-                                MaintenanceSchedule.DeleteMaintenanceSchedule(guid, mg);
+                                MaintenanceSchedule.DeleteMaintenanceSchedule(scheduleIds, mg);
                                 strSuccess = "Deleted";
                             }
                             if (MMAction == "Disable")
                             {
-                                MaintenanceSchedule.DisableMaintenanceSchedule(guid, mg);
+                                MaintenanceSchedule.DisableMaintenanceSchedule(scheduleIds, mg);
                                 strSuccess = "Disabled";
                             }
                             if (MMAction == "Enable")
                             {
 
-                                MaintenanceSchedule.EnableMaintenanceSchedule(guid, mg);
+                                MaintenanceSchedule.EnableMaintenanceSchedule(scheduleIds, mg);
                                 strSuccess = "Enabled";
                             }
                         }
@@ -624,8 +624,8 @@ namespace SelfService.Models
                 .Select(m => m.Value)
                 .ToList();
                     string strArgs = lstArgs[lstArgs[2] == "Self" ? 6 : 7].Replace("\"", "").TrimEnd(',');
-                    var meScheduleObjects = strArgs.Split(',').ToList();
-                    foreach (var obj in meScheduleObjects)
+                    var scheduleObjects = strArgs.Split(',').ToList();
+                    foreach (var obj in scheduleObjects)
                     {
                         if (!string.IsNullOrEmpty(obj))
                         {

@@ -47,28 +47,28 @@ namespace SelfService.Models
         /// matching them in lower case. Items whose lowered name is in splitObjectNames come back
         /// pre-selected, so callers must lower-case the names they pass.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<EnterpriseManagementObject> omComputers, string[] splitObjectNames)
+        public static List<SelectListItem> GetTargetObjects(List<EnterpriseManagementObject> omObjects, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();
-            foreach (EnterpriseManagementObject var in omComputers)
+            foreach (EnterpriseManagementObject omObject in omObjects)
             {
                 // A null name array is allowed and simply leaves every item unselected.
                 if (splitObjectNames != null)
                 {
-                    if (splitObjectNames.Contains(var.DisplayName.ToLower()))
+                    if (splitObjectNames.Contains(omObject.DisplayName.ToLower()))
                     {
-                        TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString(), Selected = true });
+                        TargetObjectsList.Add(new SelectListItem() { Text = omObject.DisplayName, Value = omObject.Id.ToString(), Selected = true });
                     }
                     else
                     {
-                        TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString() });
+                        TargetObjectsList.Add(new SelectListItem() { Text = omObject.DisplayName, Value = omObject.Id.ToString() });
 
                     }
                 }
                 else
                 {
-                    TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString() });
+                    TargetObjectsList.Add(new SelectListItem() { Text = omObject.DisplayName, Value = omObject.Id.ToString() });
 
                 }
             }
@@ -78,27 +78,27 @@ namespace SelfService.Models
         /// <summary>
         /// Same selection rule as the object overload, applied to class definitions.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<ManagementPackClass> omComputers, string[] splitObjectNames)
+        public static List<SelectListItem> GetTargetObjects(List<ManagementPackClass> omClasses, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();
-            foreach (ManagementPackClass var in omComputers)
+            foreach (ManagementPackClass omClass in omClasses)
             {
                 if (splitObjectNames != null)
                 {
-                    if (splitObjectNames.Contains(var.DisplayName.ToLower()))
+                    if (splitObjectNames.Contains(omClass.DisplayName.ToLower()))
                     {
-                        TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString(), Selected = true });
+                        TargetObjectsList.Add(new SelectListItem() { Text = omClass.DisplayName, Value = omClass.Id.ToString(), Selected = true });
                     }
                     else
                     {
-                        TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString() });
+                        TargetObjectsList.Add(new SelectListItem() { Text = omClass.DisplayName, Value = omClass.Id.ToString() });
 
                     }
                 }
                 else
                 {
-                    TargetObjectsList.Add(new SelectListItem() { Text = var.DisplayName, Value = var.Id.ToString() });
+                    TargetObjectsList.Add(new SelectListItem() { Text = omClass.DisplayName, Value = omClass.Id.ToString() });
                 }
             }
             return TargetObjectsList;
@@ -107,13 +107,13 @@ namespace SelfService.Models
         /// The name array is ignored here; no item is ever pre-selected. The value is objguid as
         /// given, with no parsing.
         /// </summary>
-        public static List<SelectListItem> GetTargetObjects(List<ScomObjects> omComputers, string[] splitObjectNames)
+        public static List<SelectListItem> GetTargetObjects(List<ScomObjects> scomObjects, string[] splitObjectNames)
         {
 
             List<SelectListItem> TargetObjectsList = new List<SelectListItem>();
-            foreach (ScomObjects var in omComputers)
+            foreach (ScomObjects scomObject in scomObjects)
             {
-                TargetObjectsList.Add(new SelectListItem() { Text = var.objname, Value = var.objguid });
+                TargetObjectsList.Add(new SelectListItem() { Text = scomObject.objname, Value = scomObject.objguid });
             }
             return TargetObjectsList;
         }

@@ -39,7 +39,7 @@ namespace SelfService.Models
         {
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
 
-            Version yo = new Version("1.0.0.1");
+            Version version = new Version("1.0.0.1");
             ManagementPackFileStore fileStore = new ManagementPackFileStore();
 
             string mpNamePrefix = SiteGlobal.Prefix + myMp.ManagementPackName;
@@ -62,7 +62,7 @@ namespace SelfService.Models
             {
                 throw new System.Exception("  Group Already Exists");
             }
-            ManagementPack mp = new ManagementPack(mpName, mpNamePrefix, yo, fileStore);
+            ManagementPack mp = new ManagementPack(mpName, mpNamePrefix, version, fileStore);
 
             mp.DisplayName = mpNamePrefix;
             return mp;

@@ -147,8 +147,8 @@ namespace SelfService.Models
                     <Direction>{7}</Direction>
                     <NumSamples>{8}</NumSamples>", windowsLibrary, System.Security.SecurityElement.Escape(counterName), System.Security.SecurityElement.Escape(objectName), System.Security.SecurityElement.Escape(instanceName), allInstances, frequency, System.Security.SecurityElement.Escape(threshold), direction, numberOfSamples);
 
-           ManagementPackMonitorCriteria madResourcesCriteria = new ManagementPackMonitorCriteria("Name='System.Health.AvailabilityState'");
-           ManagementPackAggregateMonitor aMon = (ManagementPackAggregateMonitor)mg.Monitoring.GetMonitors(madResourcesCriteria)[0];
+           ManagementPackMonitorCriteria availabilityCriteria = new ManagementPackMonitorCriteria("Name='System.Health.AvailabilityState'");
+           ManagementPackAggregateMonitor aMon = (ManagementPackAggregateMonitor)mg.Monitoring.GetMonitors(availabilityCriteria)[0];
            // Rolls health up under the availability aggregate monitor.
            perfMonitors.ParentMonitorID = aMon;
 
