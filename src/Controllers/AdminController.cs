@@ -47,9 +47,6 @@ namespace SelfService.Controllers
             }
             ProcessResult myResult = new ProcessResult();
 
-            string myMessage = "";
-            ProcessResult tmpResult = new ProcessResult();
-
             Configuration manager = WebConfigurationManager.OpenWebConfiguration("~");
             AppSettingsSection section = (AppSettingsSection)manager.GetSection("appSettings");
 
@@ -66,11 +63,8 @@ namespace SelfService.Controllers
                 manager.Save();
             }
 
-            myMessage = "<b>Sucess:</b> Configuration has been updated sucessfully";
-            tmpResult.Message = myMessage;
-            tmpResult.Successful = true;
-
-            myResult = tmpResult;
+            myResult.Message = "<b>Sucess:</b> Configuration has been updated sucessfully";
+            myResult.Successful = true;
             return PartialView("_InstallLoading", myResult);
         }
 

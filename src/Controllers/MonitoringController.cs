@@ -359,7 +359,7 @@ namespace SelfService.Controllers
             List<SelectListItem> computerItems = new List<SelectListItem>();
             foreach (EnterpriseManagementObject item in computerList)
             {
-                computerItems.Add(new SelectListItem { Text = (item.DisplayName), Value = item.DisplayName }); //We use the Display name in this specific one as we make class criteria of hostnames
+                computerItems.Add(new SelectListItem { Text = item.DisplayName, Value = item.DisplayName }); //We use the Display name in this specific one as we make class criteria of hostnames
             }
 
             return PartialView("_TargetComputersPartial", computerItems);

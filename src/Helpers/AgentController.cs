@@ -74,7 +74,7 @@ namespace SelfService.Helpers
         {
             List<EnterpriseManagementObject> myAgents = Agent.GetAgents();
             Agent myAgent = new Agent();
-            myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+            myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
             myAgent.Action = "Repair";
             return View(myAgent);
         }
@@ -173,7 +173,7 @@ namespace SelfService.Helpers
                     {
                         List<EnterpriseManagementObject> myAgents = Agent.GetAgents();
                         Agent myAgent = new Agent();
-                        myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+                        myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
                         myAgent.Action = "Delete";
                         return View(myAgent);
                     }
@@ -186,7 +186,7 @@ namespace SelfService.Helpers
                 {
                     List<EnterpriseManagementObject> myAgents = Agent.GetAgents();
                     Agent myAgent = new Agent();
-                    myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+                    myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
                     myAgent.Action = "Delete";
                     return View(myAgent);
                 }
@@ -236,7 +236,7 @@ namespace SelfService.Helpers
                     {
                         List<EnterpriseManagementObject> myAgents = Agent.GetAgents();
                         Agent myAgent = new Agent();
-                        myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+                        myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
                         myAgent.Action = "Reset";
                         return View(myAgent);
                     }
@@ -249,7 +249,7 @@ namespace SelfService.Helpers
                 {
                     List<EnterpriseManagementObject> myAgents = Agent.GetAgents();
                     Agent myAgent = new Agent();
-                    myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+                    myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
                     myAgent.Action = "Reset";
                     return View(myAgent);
                 }
@@ -312,8 +312,7 @@ namespace SelfService.Helpers
             //   If SCOM auth is set up, impersonate the user while pulling back the agents
             if (SiteGlobal.SCOMAuth == true)
             {
-                WindowsIdentity wi = (WindowsIdentity)User.Identity;
-                WindowsImpersonationContext impersonationContext = wi.Impersonate();
+                WindowsImpersonationContext impersonationContext = ((WindowsIdentity)User.Identity).Impersonate();
                 try
                 {
                     myAgents = Agent.GetAgents();
@@ -330,7 +329,7 @@ namespace SelfService.Helpers
 
 
             Agent myAgent = new Agent();
-            myAgent.Values = new SelectList(myAgents.ToList(), "DisplayName", "DisplayName");
+            myAgent.Values = new SelectList(myAgents, "DisplayName", "DisplayName");
             return PartialView("_AgentPartialView", myAgent);
         }
     }

@@ -101,7 +101,6 @@ namespace SelfService.Models
                 }
 
                 int freqType = ObjSchedule.ScheduleRecurrence.FreqType;
-                string strFreq = "";
                 string strFrequency = GetFrequencyType(freqType);
 
                 if (freqType == 4)
@@ -111,7 +110,7 @@ namespace SelfService.Models
                     {
                         strDays = ": Every " + ObjSchedule.ScheduleRecurrence.FreqInterval.ToString() + " Days";
                     }
-                    strFrequency = strFrequency + strDays + strFreq;
+                    strFrequency = strFrequency + strDays;
                 }
                 else if (freqType == 8)
                 {
@@ -119,7 +118,7 @@ namespace SelfService.Models
                     if (ObjSchedule.ScheduleRecurrence.FreqRecurrenceFactor > 1)
                     {
                         strWeeks = ": Every " + ObjSchedule.ScheduleRecurrence.FreqRecurrenceFactor.ToString() + " Weeks";
-                    };
+                    }
                     string strDOW = "";
                     List<string> listDays = new List<string>();
                     WeeklyRecurrence weeklyRecurrence = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
@@ -156,7 +155,7 @@ namespace SelfService.Models
                         strDOW = strDOW + " "+ DOW + ",";
                     }
                     strDOW = strDOW.TrimEnd(',');
-                    strFrequency = strFrequency + strWeeks + strDOW + strFreq;
+                    strFrequency = strFrequency + strWeeks + strDOW;
                 }
                 else if (freqType == 16)
                 {
@@ -241,7 +240,6 @@ namespace SelfService.Models
                 }
 
                 int freqType = ObjSchedule.ScheduleRecurrence.FreqType;
-                string strFreq = "";
                 string strFrequency = GetFrequencyType(freqType);
 
                 if (freqType == 4)
@@ -251,7 +249,7 @@ namespace SelfService.Models
                     {
                         strDays = ": Every " + ObjSchedule.ScheduleRecurrence.FreqInterval.ToString() + " Days";
                     }
-                    strFrequency = strFrequency + strDays + strFreq;
+                    strFrequency = strFrequency + strDays;
                 }
                 else if (freqType == 8)
                 {
@@ -259,7 +257,7 @@ namespace SelfService.Models
                     if (ObjSchedule.ScheduleRecurrence.FreqRecurrenceFactor > 1)
                     {
                         strWeeks = ": Every " + ObjSchedule.ScheduleRecurrence.FreqRecurrenceFactor.ToString() + " Weeks";
-                    };
+                    }
                     string strDOW = "";
                     List<string> listDays = new List<string>();
                     WeeklyRecurrence weeklyRecurrence = ObjSchedule.ScheduleRecurrence as WeeklyRecurrence;
@@ -296,7 +294,7 @@ namespace SelfService.Models
                         strDOW = strDOW + " " + DOW + ",";
                     }
                     strDOW = strDOW.TrimEnd(',');
-                    strFrequency = strFrequency + strWeeks + strDOW + strFreq;
+                    strFrequency = strFrequency + strWeeks + strDOW;
                 }
                 else if (freqType == 16)
                 {
@@ -396,8 +394,7 @@ namespace SelfService.Models
                     
                     string strComputers ="";
                     string strArgs ="";
-                    List<string> lstArgs = new List<string>();
-                    lstArgs = Regex.Matches(strAction, "[\\\"].+?[\\\"]|[^ ]+")
+                    List<string> lstArgs = Regex.Matches(strAction, "[\\\"].+?[\\\"]|[^ ]+")
                 .Cast<Match>()
                 .Select(m => m.Value)
                 .ToList();
@@ -515,7 +512,7 @@ namespace SelfService.Models
                 {
                     strScheduleName = ObjSchedule.ScheduleName;
                     IList<Guid> scheduleIds = new List<Guid>();
-                    scheduleIds.Add(new Guid(mSchedule.ScheduleId.ToString()));
+                    scheduleIds.Add(mSchedule.ScheduleId);
                     if (MMAction == "Stop")
                     {
                         if (ObjSchedule.Status == MaintenanceScheduleStatus.Running)
@@ -883,7 +880,7 @@ namespace SelfService.Models
 
             if (strScheduleName.Length > 229)
             {
-                strScheduleName = strScheduleName.Length <= 229 ? strScheduleName : strScheduleName.Substring(0, 229);
+                strScheduleName = strScheduleName.Substring(0, 229);
             } 
             string strPath = Environment.GetEnvironmentVariable("programfiles") + "\\SCOM Self Service Portal" + "\\mm2012R2.exe";
             MaintenanceModeReason category = (MaintenanceModeReason)
@@ -1010,9 +1007,7 @@ namespace SelfService.Models
             }
             string strComment = "Instant Maintenance Mode - Set by User:" + System.Web.HttpContext.Current.User.Identity.Name;
             MonitoringObject monitoringObject = ScomObjects.GetComputerObject(ComputerName);
-            MaintenanceModeReason category;
-            category = (MaintenanceModeReason)
-                Enum.Parse(typeof(Microsoft.EnterpriseManagement.Monitoring.MaintenanceModeReason), "PlannedOther", true);
+            MaintenanceModeReason category = MaintenanceModeReason.PlannedOther;
             if (MMAction == null)
             {
                 monitoringObject.ScheduleMaintenanceMode(DateTime.Now.ToUniversalTime(), DateTime.Now.AddMinutes(Convert.ToDouble(strMin)).ToUniversalTime(), category, strComment, TraversalDepth.OneLevel);

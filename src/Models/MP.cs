@@ -75,12 +75,6 @@ namespace SelfService.Models
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             // Only packs whose name ends in ".SS" count as self-service groups.
             IList<ManagementPack> lstMP = mg.ManagementPacks.GetManagementPacks(new ManagementPackCriteria("Name LIKE '%.SS'"));
-            List<ManagementPack> lstMP1 = new List<ManagementPack>();
-            foreach (var mp in lstMP)
-            {
-                lstMP1.Add(mp); ;
-            }
-
             SelectList noSL = new SelectList(new List<SelectListItem>
                 {
                     new SelectListItem { Text = "No Groups Created.  Create a Group First", Value = "No Groups Created.  Create a Group First", Selected = true },
@@ -88,7 +82,7 @@ namespace SelfService.Models
                 }, "Text", "Value");
 
 
-            SelectList hasSL = new SelectList(lstMP1, "Name", "DisplayName");
+            SelectList hasSL = new SelectList(lstMP, "Name", "DisplayName");
             // When no pack matches, a single placeholder item is returned instead, so its value
             // can be posted back as a group name.
             if (hasSL.Any())

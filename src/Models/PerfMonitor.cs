@@ -69,7 +69,6 @@ namespace SelfService.Models
            string windowsLibrary = "Windows";
            string displayName = SiteGlobal.Prefix + counterName;
            ProcessResult pr = new ProcessResult();
-           String error = "";
            // Monitor id is the pack name plus the cleaned counter name, so two monitors on the
            // same counter in one pack collide.
            string monitorName = MpName + "." + Core.RemoveSpecialCharacters(counterName).Replace(" ", "").Trim() + ".Monitor";
@@ -157,8 +156,7 @@ namespace SelfService.Models
            mp.Verify();
            mp.AcceptChanges();
 
-           error = "<strong>" + displayName + "</strong> performance monitor created successfully";
-           pr.Message = error;
+           pr.Message = "<strong>" + displayName + "</strong> performance monitor created successfully";
            pr.Successful = true;
            return pr;
        }

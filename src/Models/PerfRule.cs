@@ -65,7 +65,6 @@ namespace SelfService.Models
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             string displayName = SiteGlobal.Prefix + "collect " + counterName;
             ProcessResult pr = new ProcessResult();
-            String error = "";
             // Rule id is pack name plus cleaned counter name, so the same counter twice in one
             // pack collides.
             string ruleName = MpName + "." + Core.RemoveSpecialCharacters(counterName).Replace(" ", "").Trim() + ".Rule";
@@ -111,8 +110,7 @@ namespace SelfService.Models
             mp.AcceptChanges();
             
 
-            error = "<strong>" + displayName + "</strong> event monitor created successfully";
-            pr.Message = error;
+            pr.Message = "<strong>" + displayName + "</strong> event monitor created successfully";
             pr.Successful = true;
             return pr;
         }

@@ -38,7 +38,7 @@ namespace SelfService.Models
             foreach (string oneServer in servers)
             {
                 objects.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
-            };
+            }
             return objects;
         }
         /// <summary>
@@ -142,7 +142,7 @@ namespace SelfService.Models
             foreach (string oneServer in servers)
             {
                 monitoringObjects.RemoveAll(x => x.DisplayName.ToLower() == oneServer.ToLower());
-            };
+            }
             // Throws when nothing is left after the filtering; otherwise only the first match is
             // returned.
             if (monitoringObjects.Count< 1)

@@ -29,7 +29,6 @@ namespace SelfService.Models
             string serviceName = serviceMonitor.ServiceName;
             string MonitorName = SiteGlobal.Prefix +serviceMonitor.ServiceName + " service";
             ProcessResult result = new ProcessResult();
-            string message = "";
             using ManagementGroup mg = new ManagementGroup(SiteGlobal.MSServer);
             // Checked before the criteria strings are built, because Replace would throw
             // NullReferenceException on a null name.
@@ -85,8 +84,7 @@ namespace SelfService.Models
             mp.Verify();
             mp.AcceptChanges();
             // The name is HTML-encoded because the message is shown as markup.
-            message = "<strong>" + HttpUtility.HtmlEncode(MonitorName) + "</strong> monitor created successfully";
-            result.Message = message;
+            result.Message = "<strong>" + HttpUtility.HtmlEncode(MonitorName) + "</strong> monitor created successfully";
             result.Successful = true;
 
             return result;
