@@ -57,8 +57,8 @@ namespace SelfService.Models
             // Duplicates are detected by friendly name, not by id; single quotes are doubled so
             // the name stays one criteria literal.
             ManagementPackCriteria mpCriteriaDN = new ManagementPackCriteria("FriendlyName = '" + (myMp.ManagementPackName ?? string.Empty).Replace("'", "''") + "'");
-            IList<ManagementPack> MPDisplayName = mg.ManagementPacks.GetManagementPacks(mpCriteriaDN);
-            if (MPDisplayName.Count > 0)
+            IList<ManagementPack> sameNamePacks = mg.ManagementPacks.GetManagementPacks(mpCriteriaDN);
+            if (sameNamePacks.Count > 0)
             {
                 throw new System.Exception("  Group Already Exists");
             }

@@ -98,32 +98,32 @@ namespace SelfService.Models
 
            ManagementPackUnitMonitorType monitorType = mg.Monitoring.GetUnitMonitorTypes(new ManagementPackUnitMonitorTypeCriteria("Name = 'System.Performance.ConsecutiveSamplesThreshold'"))[0];
 
-           ManagementPackUnitMonitor perfMonitors = new ManagementPackUnitMonitor(mp, monitorName, ManagementPackAccessibility.Public);
-           perfMonitors.DisplayName = displayName;
-           perfMonitors.TypeID = monitorType;
-           perfMonitors.Target = _class;
-           perfMonitors.AlertSettings = new ManagementPackMonitorAlertSettings();
-           perfMonitors.AlertSettings.AlertOnState = Microsoft.EnterpriseManagement.Configuration.HealthState.Error;
-           perfMonitors.AlertSettings.AutoResolve = true;
-           perfMonitors.AlertSettings.AlertPriority = ManagementPackWorkflowPriority.Normal;
-           perfMonitors.AlertSettings.AlertSeverity = ManagementPackAlertSeverity.Error;
+           ManagementPackUnitMonitor monitor = new ManagementPackUnitMonitor(mp, monitorName, ManagementPackAccessibility.Public);
+           monitor.DisplayName = displayName;
+           monitor.TypeID = monitorType;
+           monitor.Target = _class;
+           monitor.AlertSettings = new ManagementPackMonitorAlertSettings();
+           monitor.AlertSettings.AlertOnState = Microsoft.EnterpriseManagement.Configuration.HealthState.Error;
+           monitor.AlertSettings.AutoResolve = true;
+           monitor.AlertSettings.AlertPriority = ManagementPackWorkflowPriority.Normal;
+           monitor.AlertSettings.AlertSeverity = ManagementPackAlertSeverity.Error;
            // Parameters 1–5 feed {0}–{4} of the alert message below in this order, so the
            // message's labels depend on this mapping.
-           perfMonitors.AlertSettings.AlertParameter1 = "$Data/Context/ObjectName$";
-           perfMonitors.AlertSettings.AlertParameter2 = "$Data/Context/CounterName$";
-           perfMonitors.AlertSettings.AlertParameter3 = "$Data/Context/InstanceName$";
-           perfMonitors.AlertSettings.AlertParameter4 = "$Data/Context/SampleValue$";
-           perfMonitors.AlertSettings.AlertParameter5 = "$Data/Context/TimeSampled$";
+           monitor.AlertSettings.AlertParameter1 = "$Data/Context/ObjectName$";
+           monitor.AlertSettings.AlertParameter2 = "$Data/Context/CounterName$";
+           monitor.AlertSettings.AlertParameter3 = "$Data/Context/InstanceName$";
+           monitor.AlertSettings.AlertParameter4 = "$Data/Context/SampleValue$";
+           monitor.AlertSettings.AlertParameter5 = "$Data/Context/TimeSampled$";
            ManagementPackStringResource myresource = new ManagementPackStringResource(mp, monitorName + ".AlertMessage");
            myresource.DisplayName = displayName + " has breached a threshold";
            myresource.Description = "Object {0} Counter {1} Instance {2} Has a value {3} At time {4}";
-           perfMonitors.AlertSettings.AlertMessage = myresource;
+           monitor.AlertSettings.AlertMessage = myresource;
 
 
            // "ConditionFalse" and "ConditionTrue" are the state ids of the monitor type; healthy
            // maps to false, error to true.
-           ManagementPackUnitMonitorOperationalState stateGood = new ManagementPackUnitMonitorOperationalState(perfMonitors, "Success");
-           ManagementPackUnitMonitorOperationalState stateBad = new ManagementPackUnitMonitorOperationalState(perfMonitors, "Error");
+           ManagementPackUnitMonitorOperationalState stateGood = new ManagementPackUnitMonitorOperationalState(monitor, "Success");
+           ManagementPackUnitMonitorOperationalState stateBad = new ManagementPackUnitMonitorOperationalState(monitor, "Error");
 
            stateGood.HealthState = Microsoft.EnterpriseManagement.Configuration.HealthState.Success;
            stateGood.MonitorTypeStateID = "ConditionFalse";
@@ -131,12 +131,12 @@ namespace SelfService.Models
            stateBad.HealthState = Microsoft.EnterpriseManagement.Configuration.HealthState.Error;
            stateBad.MonitorTypeStateID = "ConditionTrue";
 
-           perfMonitors.OperationalStateCollection.Add(stateGood);
-           perfMonitors.OperationalStateCollection.Add(stateBad);
+           monitor.OperationalStateCollection.Add(stateGood);
+           monitor.OperationalStateCollection.Add(stateBad);
 
            // User text is XML-escaped before insertion; the fixed values need no escaping.
            // Threshold is passed as text and checked only by Verify.
-           perfMonitors.Configuration = string.Format(@"<ComputerName>$Target/Host/Property[Type=""{0}!Microsoft.Windows.Computer""]/NetworkName$</ComputerName>
+           monitor.Configuration = string.Format(@"<ComputerName>$Target/Host/Property[Type=""{0}!Microsoft.Windows.Computer""]/NetworkName$</ComputerName>
                     <CounterName>{1}</CounterName>
                     <ObjectName>{2}</ObjectName>
                     <InstanceName>{3}</InstanceName>
@@ -147,9 +147,9 @@ namespace SelfService.Models
                     <NumSamples>{8}</NumSamples>", windowsLibrary, System.Security.SecurityElement.Escape(counterName), System.Security.SecurityElement.Escape(objectName), System.Security.SecurityElement.Escape(instanceName), allInstances, frequency, System.Security.SecurityElement.Escape(threshold), direction, numberOfSamples);
 
            ManagementPackMonitorCriteria availabilityCriteria = new ManagementPackMonitorCriteria("Name='System.Health.AvailabilityState'");
-           ManagementPackAggregateMonitor aMon = (ManagementPackAggregateMonitor)mg.Monitoring.GetMonitors(availabilityCriteria)[0];
+           ManagementPackAggregateMonitor aggregateMonitor = (ManagementPackAggregateMonitor)mg.Monitoring.GetMonitors(availabilityCriteria)[0];
            // Rolls health up under the availability aggregate monitor.
-           perfMonitors.ParentMonitorID = aMon;
+           monitor.ParentMonitorID = aggregateMonitor;
 
            // Verify must precede AcceptChanges so an invalid pack throws before anything is
            // written to the server.
