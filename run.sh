@@ -1,14 +1,19 @@
 #!/usr/bin/env bash
 # Builds the portal and serves it on http://127.0.0.1:$PORT/ (default 8080) with nginx in front of
 # fastcgi-mono-server4, until Ctrl-C. APP_DIR (default src) is the web root, RUN_DIR (default .run)
-# holds nginx's files and the event log; NO_BUILD=1 skips the build.
+# holds nginx's files and the event log; NO_BUILD=1 skips the build. The Windows authentication
+# stand-in goes into the web root's bin folder, where it signs every request in.
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-9001}
 APP_DIR=$(realpath "${APP_DIR:-src}")
 RUN_DIR=$(realpath -m "${RUN_DIR:-.run}")
-[ "${NO_BUILD:-}" = 1 ] || dotnet build src/SelfService.csproj -nologo -v q
+if [ "${NO_BUILD:-}" != 1 ]; then
+    dotnet build src/SelfService.csproj -nologo -v q
+    dotnet build stubs/WindowsAuthentication/WindowsAuthentication.csproj -nologo -v q
+fi
+cp stubs/WindowsAuthentication/bin/WindowsAuthentication.Stub.dll "$APP_DIR/bin/"
 mkdir -p "$RUN_DIR/eventlog"
 sed -e "s#@RUN_DIR@#$RUN_DIR#g" -e "s#@APP_DIR@#$APP_DIR#g" -e "s#@PORT@#$PORT#g" \
     -e "s#@FASTCGI_PORT@#$FASTCGI_PORT#g" nginx.conf > "$RUN_DIR/nginx.conf"

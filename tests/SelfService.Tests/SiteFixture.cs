@@ -6,11 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Security.Principal;
 using System.Threading;
-using System.Web;
-using System.Xml.Linq;
-using SelfService.Models;
 using Xunit;
 
 namespace SelfService.Tests
@@ -18,7 +14,7 @@ namespace SelfService.Tests
     /// <summary>
     /// Serves a copy of the built portal with the README's start script (nginx + fastcgi-mono-server4)
     /// on free loopback ports, so that saves to its Web.config leave src/ untouched. Its requests
-    /// come in as a member of the AdminGroup (see SignedInAdmin).
+    /// come in signed in by the script's Windows authentication stand-in.
     /// </summary>
     public class SiteFixture : IDisposable
     {
@@ -43,11 +39,6 @@ namespace SelfService.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            File.Copy(typeof(SignedInAdmin).Assembly.Location, Path.Combine(AppDir, "bin", "SelfService.Tests.dll"));
-            XDocument config = XDocument.Load(Path.Combine(AppDir, "Web.config"));
-            config.Root.Element("system.web").Add(new XElement("httpModules", new XElement("add",
-                new XAttribute("name", "SignedInAdmin"), new XAttribute("type", typeof(SignedInAdmin).AssemblyQualifiedName))));
-            config.Save(Path.Combine(AppDir, "Web.config"));
 
             ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(repo, "run.sh"));
             start.UseShellExecute = false;
@@ -112,23 +103,6 @@ namespace SelfService.Tests
             Process.Start(new ProcessStartInfo("kill", "-TERM " + server.Id) { UseShellExecute = false }).WaitForExit();
             server.WaitForExit(10000);
             Directory.Delete(root, true);
-        }
-    }
-
-    /// <summary>
-    /// Stands in, in the test site, for the Windows authentication that IIS gives the portal and
-    /// Mono lacks: every request is "ann", a member of the AdminGroup setting's group.
-    /// </summary>
-    public class SignedInAdmin : IHttpModule
-    {
-        public void Init(HttpApplication application)
-        {
-            application.AuthenticateRequest += (sender, e) =>
-                application.Context.User = new GenericPrincipal(new GenericIdentity("ann"), new[] { SiteGlobal.AdminGroup });
-        }
-
-        public void Dispose()
-        {
         }
     }
 
